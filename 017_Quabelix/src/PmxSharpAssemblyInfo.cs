@@ -1,0 +1,2 @@
+using System.CodeDom.Compiler;
+using System.Runtime.CompilerServices;

@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace Quabelix.Avatar
+{
+    public interface IAvatarVerifier
+    {
+        Stream VerifyAndConvert(Stream input);
+    }
+}

@@ -1,0 +1,12 @@
+namespace Quabelix.Azure.Storage
+{
+    public abstract class BlobServiceAuthentication
+    {
+        protected BlobServiceAuthentication(BlobServiceAuthenticationMethod authenticationMethod)
+        {
+            AuthenticationMethod = authenticationMethod;
+        }
+
+        public BlobServiceAuthenticationMethod AuthenticationMethod { get; }
+    }
+}

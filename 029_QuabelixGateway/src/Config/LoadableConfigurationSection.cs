@@ -1,0 +1,38 @@
+using System.Configuration;
+using System.IO;
+using System.Xml;
+
+namespace Quabelix.Gateway.Config
+{
+    /// <summary>Enables loading the configuration section from another configuration, instead of from the default configuration.</summary>
+    public abstract class LoadableConfigurationSection : ConfigurationSection
+    {
+        private readonly Configuration config;
+
+        protected LoadableConfigurationSection(Configuration config)
+        {
+            this.config = config;
+        }
+
+        public abstract string SectionName { get; }
+
+        protected override void Init()
+        {
+            // We must call this first in order to load the defaults, otherwise we'll get a null reference exception.
+            base.Init();
+
+            var section = config.Sections[SectionName];
+
+            if (section != null)
+            {
+                var rawXml = section.SectionInformation.GetRawXml();
+
+                using (var stringReader = new StringReader(rawXml))
+                using (var reader = new XmlTextReader(stringReader) { DtdProcessing = DtdProcessing.Prohibit })
+                {
+                    DeserializeSection(reader);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace Quabelix.Gateway.Core.Web
+{
+    public abstract class McuApiController : ControllerBase
+    {
+        protected McuApiController()
+        { }
+    }
+}

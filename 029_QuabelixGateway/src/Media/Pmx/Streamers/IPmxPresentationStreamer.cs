@@ -1,0 +1,7 @@
+namespace Quabelix.Gateway.Media.Pmx.Streamers
+{
+    public interface IPmxPresentationStreamer
+    {
+        void Send(PmxVideoData packet);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Quabelix.Gateway.Media.Pmx.Streamers
+{
+    public interface IPmxStreamersFactory
+    {
+        (IPmxAudioStreamer, IPmxVideoStreamer, IPmxPresentationStreamer) GetPmxStreamers(IAppMediaEndpoint appMediaEndpoint);
+    }
+}

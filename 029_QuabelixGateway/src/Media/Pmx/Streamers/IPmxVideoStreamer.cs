@@ -1,0 +1,9 @@
+namespace Quabelix.Gateway.Media.Pmx.Streamers
+{
+    public interface IPmxVideoStreamer
+    {
+        void Send(PmxVideoData packet);
+
+        void Configure(PmxStreamerConfiguration data);
+    }
+}

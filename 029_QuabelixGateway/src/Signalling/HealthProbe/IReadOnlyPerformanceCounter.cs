@@ -1,0 +1,19 @@
+using System.Diagnostics;
+
+namespace Quabelix.Gateway.Signalling.HealthProbe
+{
+    public interface IReadOnlyPerformanceCounter
+    {
+        string CategoryName { get; }
+
+        string CounterName { get; }
+
+        string InstanceName { get; }
+
+        PerformanceCounterType CounterType { get; }
+
+        CounterSample NextSample();
+
+        float NextValue();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Quabelix.Gateway.Signalling
+{
+    public interface IGatewayCallControlStatus
+    {
+        int GetNumberOfCalls();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Quabelix.Gateway.Signalling.Mcu
+{
+    public interface IInternalMcuCallLeg : IMcuCallLeg
+    {
+        event EventHandler<EventArgs> Inactive;
+    }
+}

@@ -1,0 +1,12 @@
+using Quabelix.Gateway.Media.Pmx;
+using Quabelix.McuApi.Protocol;
+
+namespace Quabelix.Gateway.Signalling.Mcu
+{
+    public interface IOfferAnswer
+    {
+        MediaData CreateLocalMedia(IRtpMediaEndpoint rtpMediaEndpoint);
+
+        void ProcessRemoteMedia(MediaData remoteMedia, IRtpMediaEndpoint rtpMediaEndpoint);
+    }
+}

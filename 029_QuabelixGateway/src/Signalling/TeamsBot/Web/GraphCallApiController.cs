@@ -1,0 +1,11 @@
+using Microsoft.AspNetCore.Mvc;
+
+namespace Quabelix.Gateway.Signalling.TeamsBot.Web
+{
+	public abstract class GraphCallApiController : ControllerBase
+	{
+		protected GraphCallApiController()
+		{
+		}
+	}
+}

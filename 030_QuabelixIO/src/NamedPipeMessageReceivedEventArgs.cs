@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace Quabelix.IO
+{
+    public sealed class NamedPipeMessageReceivedEventArgs : EventArgs
+    {
+        public NamedPipeMessageReceivedEventArgs(byte[] data)
+            => Data = data;
+
+        public IReadOnlyList<byte> Data { get; }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Threading.Tasks;
+using Quabelix.McuApi.Protocol;
+
+namespace Quabelix.McuApi
+{
+    public interface IMcuCallClient
+    {
+        event EventHandler<RosterUpdatedEventArgs> RosterUpdated;
+        event EventHandler<EventArgs> Disconnected;
+
+        void Accept (MediaData localMedia);
+        void SendRosterUpdate (RosterUpdate rosterUpdate);
+        void SendRecordingStateUpdate (bool isRecorded);
+        void SendLobbyStateUpdate(bool isInLobby);
+        Task RejectAsync ();
+        Task DisconnectAsync ();
+    }
+}

@@ -1,0 +1,13 @@
+namespace Quabelix.TeamsSDK.GraphCall
+{
+    using System;
+    using System.Threading.Tasks;
+    using Microsoft.Graph.Communications.Calls;
+
+    public interface IGraphCallHandler
+    {
+        void CallAccepted(ICall call, Func<ICall, Task> deleteCallAsync);
+
+        void CallRejected();
+    }
+}

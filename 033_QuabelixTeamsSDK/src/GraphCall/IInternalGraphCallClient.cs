@@ -1,0 +1,11 @@
+namespace Quabelix.TeamsSDK.GraphCall
+{
+    using System.Net.Http;
+    using System.Threading.Tasks;
+
+    // Interface that extends the IGraphCallClient interface by the methods that isn't used by consumers of the interface but needs to be used by implementors.
+    public interface IInternalGraphCallClient : IGraphCallClient
+    {
+        Task<HttpResponseMessage> ProcessNotificationAsync(HttpRequestMessage notification);
+    }
+}

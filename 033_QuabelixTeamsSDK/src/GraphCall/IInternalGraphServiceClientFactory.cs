@@ -1,0 +1,10 @@
+namespace Quabelix.TeamsSDK.GraphCall
+{
+    using Microsoft.Graph;
+
+    // This makes it possible to stub the creation of actual instances of IGraphServiceClient.
+    public interface IInternalGraphServiceClientFactory
+    {
+        IGraphServiceClient CreateClient(string baseUrl, IAuthenticationProvider authenticationProvider, IHttpProvider httpProvider);
+    }
+}

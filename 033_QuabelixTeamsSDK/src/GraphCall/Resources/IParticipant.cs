@@ -1,0 +1,20 @@
+namespace Quabelix.TeamsSDK.GraphCall.Resources
+{
+    using System.Collections.Immutable;
+
+    public interface IParticipant
+    {
+        string Id { get; }
+
+        string DisplayName { get; }
+
+        IImmutableList<Identity> Identities { get; }
+
+        IImmutableList<MediaStream> MediaStreams { get; }
+
+        RecordingInfo RecordingInfo { get; }
+
+        bool IsMuted { get; }
+        bool IsInLobby { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Quabelix.TeamsSDK
+{
+    using Microsoft.Graph;
+
+    public interface IHttpProviderFactory
+    {
+        IHttpProvider CreateHttpProvider();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Quabelix.Threading.Tasks
+{
+    public interface ISerializedActionQueueFactory
+    {
+        ISerializedActionQueue Create();
+    }
+}

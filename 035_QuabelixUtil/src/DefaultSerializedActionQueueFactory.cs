@@ -1,0 +1,7 @@
+namespace Quabelix.Util
+{
+    public class DefaultSerializedActionQueueFactory : ISerializedActionQueueFactory
+    {
+        public ISerializedActionQueue Create() => new SerializedActionQueue();
+    }
+}

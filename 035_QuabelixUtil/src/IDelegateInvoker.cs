@@ -1,0 +1,9 @@
+using System;
+
+namespace Quabelix.Util
+{
+    public interface IDelegateInvoker
+    {
+        void Invoke(Delegate @delegate);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Quabelix.Util
+{
+    public interface ISerializedActionQueueFactory
+    {
+        ISerializedActionQueue Create();
+    }
+}

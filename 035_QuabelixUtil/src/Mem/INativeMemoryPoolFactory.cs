@@ -1,0 +1,7 @@
+namespace Quabelix.Util.Mem
+{
+    public interface INativeMemoryPoolFactory
+    {
+        INativeMemoryPool Create();
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Quabelix.Util.Mem
+{
+    public interface INativeMemoryPoolObject : IDisposable
+    {
+        IntPtr MemoryPointer { get; }
+
+        /// <summary>
+        /// Requested size.
+        /// </summary>
+        int Size { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Quabelix.Util.Mem
+{
+    public class NativeMemoryPoolFactory : INativeMemoryPoolFactory
+    {
+        public INativeMemoryPool Create() => new NativeMemoryPool<byte>();
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.Extensions.Hosting;
+
+namespace TeamsGatewayV3
+{
+    public class HostLifetimeOptions : ConsoleLifetimeOptions
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace TeamsGatewayV3
+{
+    public interface IApplicationFaultPolicy
+    {
+        void Install();
+        void HandleFatalException(string message, Exception exception);
+    }
+}
