@@ -1,6 +1,6 @@
 /*
  * A container facility that, when initialised, builds one logger factory from a chosen type and
- * registers it as an instance. It also registers a logger named "Default" and adds the resolver
+ * registers it as an instance, or registers a factory instance that was handed in. It also registers a logger named "Default" and adds the resolver
  * that gives each component its own logger. LogUsing must be called before Init runs, because Init
  * reads the chosen type; without it nothing is registered. The two-argument variant also registers
  * the same factory under a caller-chosen interface.
@@ -75,9 +75,42 @@ namespace Quabelix.CastleWindsor.GenericLogging
             return this;
         }
 
+        public LoggingFacility<TLogger> LogUsing(ILoggerFactory<TLogger> loggerFactory)
+        {
+            LoggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
+            return this;
+        }
+
         protected override void Init()
         {
-            // No factory type was chosen, so nothing is registered.
+            if (LoggerFactory == null)
+            {
+                CreateLoggerFactory();
+            }
+
+            // No factory type or instance was chosen, so nothing is registered.
+            if (LoggerFactory == null)
+            {
+                return;
+            }
+
+            Kernel.Register(Component.For(LoggerFactoryInterfaceType)
+                .NamedAutomatically(LoggerFactoryInterfaceType.FullName)
+                .Instance(LoggerFactory));
+
+            // Serves direct resolution of TLogger with a logger named "Default".
+            Kernel.Register(Component.For<TLogger>()
+                .NamedAutomatically(typeof(TLogger).FullName+".default")
+                .Instance(LoggerFactory.Create("Default"))
+                );
+            
+            // Holds the factory created above, so all per-component loggers come from that one
+            // instance.
+            Kernel.Resolver.AddSubResolver(new LoggerResolver<TLogger>(LoggerFactory));
+        }
+
+        private void CreateLoggerFactory()
+        {
             if (LoggerFactoryImplType == null)
             {
                 return;
@@ -107,20 +140,6 @@ namespace Quabelix.CastleWindsor.GenericLogging
                 var message = string.Format("Could not instantiate {0}.", LoggerFactoryImplType.FullName);
                 throw new Exception(message, ex);
             }
-
-            Kernel.Register(Component.For(LoggerFactoryInterfaceType)
-                .NamedAutomatically(LoggerFactoryInterfaceType.FullName)
-                .Instance(LoggerFactory));
-
-            // Serves direct resolution of TLogger with a logger named "Default".
-            Kernel.Register(Component.For<TLogger>()
-                .NamedAutomatically(typeof(TLogger).FullName+".default")
-                .Instance(LoggerFactory.Create("Default"))
-                );
-            
-            // Holds the factory created above, so all per-component loggers come from that one
-            // instance.
-            Kernel.Resolver.AddSubResolver(new LoggerResolver<TLogger>(LoggerFactory));
         }
     }
 }

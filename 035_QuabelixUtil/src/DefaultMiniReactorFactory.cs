@@ -1,3 +1,5 @@
+using Quabelix.Threading.Tasks;
+
 namespace Quabelix.Util
 {
     public class DefaultMiniReactorFactory : IMiniReactorFactory

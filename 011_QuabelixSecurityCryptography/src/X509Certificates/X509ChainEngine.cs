@@ -23,7 +23,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Permissions;
 using System.Text;
-using static Quabelix.Security.Cryptography.X509Certificates.CAPI;
+using static Quabelix.Security.Cryptography.CAPI;
 
 namespace Quabelix.Security.Cryptography.X509Certificates
 {

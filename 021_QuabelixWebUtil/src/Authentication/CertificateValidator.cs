@@ -14,6 +14,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Quabelix.Logging;
 using Quabelix.Security.Cryptography.X509Certificates;
+using X509Chain = System.Security.Cryptography.X509Certificates.X509Chain;
 
 namespace Quabelix.Web.Util.Authentication
 {
@@ -110,8 +111,7 @@ namespace Quabelix.Web.Util.Authentication
                     var chainValid = ValidateCertificateChain(chain);
                     if (chainValid)
                     {
-                        // Passed by reference to every identity check and never reset between
-                        // them.
+                        // Written by every identity check; only the last one is kept.
                         uint chainErrorStatus = 0;
                         // Identities are tried in list order, and the first one that passes
                         // returns true. An empty list, or no match, falls through to the error
@@ -138,7 +138,7 @@ namespace Quabelix.Web.Util.Authentication
                                     | X509VerificationFlags.IgnoreCtlSignerRevocationUnknown
                                     | X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown
                                     | X509VerificationFlags.IgnoreRootRevocationUnknown,
-                                ref chainErrorStatus);
+                                out chainErrorStatus);
 
                             if (policyErrors)
                             {

@@ -1,0 +1,6 @@
+namespace Quabelix.Logging
+{
+    public interface ILogger : ILoggerCore, ILoggerExtra, ILoggerFluent, ILoggerConditional
+    {
+    }
+}
