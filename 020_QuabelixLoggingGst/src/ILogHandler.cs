@@ -6,7 +6,6 @@ namespace Quabelix.Logging.Gst
     /// <summary>
     /// An interface representing a GST log handler
     /// </summary>
-    [ExcludeFromCodeCoverage]
     public interface ILogHandler : IDisposable
     {
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using Castle.Core;
 using Castle.Core.Configuration;
@@ -33,6 +34,11 @@ namespace Quabelix.AppServices
         }
         
         public Task InitAndStartAllServicesAsync()
+        {
+            return serviceController.StartServicesAsync();
+        }
+
+        public Task StartAllServicesAsync(CancellationToken cancellationToken)
         {
             return serviceController.StartServicesAsync();
         }

@@ -1,6 +1,7 @@
 using System.Configuration;
 using System.IO;
 using System.Xml;
+using System.Xml.Linq;
 
 namespace Quabelix.Gateway.Config
 {
@@ -25,7 +26,8 @@ namespace Quabelix.Gateway.Config
 
             if (section != null)
             {
-                var rawXml = section.SectionInformation.GetRawXml();
+                // Mono gives no raw XML for a section; it is then read from the configuration file itself.
+                var rawXml = section.SectionInformation.GetRawXml() ?? XDocument.Load(config.FilePath).Root.Element(SectionName)?.ToString();
 
                 using (var stringReader = new StringReader(rawXml))
                 using (var reader = new XmlTextReader(stringReader) { DtdProcessing = DtdProcessing.Prohibit })
