@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Quabelix.Security.Cryptography.X509Certificates;
 using Quabelix.Web.AspNetCore;
+using IStartup = Quabelix.Web.AspNetCore.IStartup;
 using Quabelix.Web.Util.Authentication;
 
 namespace Quabelix.Gateway.Signalling

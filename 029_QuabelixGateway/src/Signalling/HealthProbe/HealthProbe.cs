@@ -102,7 +102,7 @@ namespace Quabelix.Gateway.Signalling.HealthProbe
                                                                    healthProbeServiceConfig.LocalHttpPort),
                                                     webStartup);
 
-      cpuCounter = performanceCounterFactory.Create("Processor", (PerformanceCounterInstance)"_Total", "% Processor Time");
+      cpuCounter = performanceCounterFactory.Create("Processor", "% Processor Time", (PerformanceCounterInstance)"_Total");
       GetCpuCount();
 
       nodeStatus = NodeStatusType.Active;
@@ -160,7 +160,7 @@ namespace Quabelix.Gateway.Signalling.HealthProbe
       }
       catch (UnauthorizedAccessException e)
       {
-        Logger.Error().Message("Failed to get CPU usage").Exception(e);
+        Logger.Error().Message("Failed to get CPU usage").Exception(e).Write();
       }
 
       return cpuUsage;

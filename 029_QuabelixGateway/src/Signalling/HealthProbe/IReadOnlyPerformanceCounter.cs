@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace Quabelix.Gateway.Signalling.HealthProbe
 {
-    public interface IReadOnlyPerformanceCounter
+    public interface IReadOnlyPerformanceCounter : System.IDisposable
     {
         string CategoryName { get; }
 

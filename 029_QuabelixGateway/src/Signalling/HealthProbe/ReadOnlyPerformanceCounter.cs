@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
 using Quabelix.Util;
 
 namespace Quabelix.Gateway.Signalling.HealthProbe
