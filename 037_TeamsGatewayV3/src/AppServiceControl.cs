@@ -206,7 +206,7 @@ namespace TeamsGatewayV3
                 services.AddSingleton<IExceptionDumper, FileSystemExceptionDumper>(
                     _ =>
                     {
-                        string crashDir = ConfigurationManager.AppSettings["CrashDir"];
+                        string crashDir = System.Configuration.ConfigurationManager.AppSettings["CrashDir"];
                         return new FileSystemExceptionDumper(crashDir, Logger);
                     });
 

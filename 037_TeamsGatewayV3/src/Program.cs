@@ -39,13 +39,10 @@ namespace TeamsGatewayV3
                 host.SetStartTimeout(TimeSpan.FromMinutes(3));
                 host.SetStopTimeout(TimeSpan.FromMinutes(3));
 
-                host.UnhandledExceptionPolicy = UnhandledExceptionPolicyCode.TakeNoAction;
-
                 host.EnableServiceRecovery(recoveryConfigurator =>
                 {
                     recoveryConfigurator.RestartService(1);
                     recoveryConfigurator.RestartService(1);
-                    recoveryConfigurator.TakeNoAction();
                     recoveryConfigurator.SetResetPeriod(1);
                 });
             });
