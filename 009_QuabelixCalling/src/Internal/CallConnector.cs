@@ -12,7 +12,8 @@ using TaskExtensions = Quabelix.Threading.Tasks.TaskExtensions;
 namespace Quabelix.Calling.Internal
 {
     internal sealed class CallConnector<TMediaEndpoint, TMediaEndpointConfig, TCallOffer, TCallAnswer, TDisconnectInfo> : ThreadSafeDisposable,
-        ICallConnector<TMediaEndpoint, TMediaEndpointConfig, TCallOffer, TCallAnswer, TDisconnectInfo>
+        ICallConnector<TMediaEndpoint, TMediaEndpointConfig, TCallOffer, TCallAnswer, TDisconnectInfo>,
+        ICallerLegCallConnection<TDisconnectInfo>, ICalleeLegCallConnection<TDisconnectInfo>
     {
         public event EventHandler<DisconnectEventArgs<TDisconnectInfo>>? DisconnectInitiated;
         public event EventHandler<DisconnectEventArgs<TDisconnectInfo>>? CallLegsDisconnected;
