@@ -13,6 +13,7 @@ namespace Quabelix.McuApi
         void SendRosterUpdate (RosterUpdate rosterUpdate);
         void SendRecordingStateUpdate (bool isRecorded);
         void SendLobbyStateUpdate(bool isInLobby);
+        void SendTranscriptionStateUpdate(bool isTranscribing);
         Task RejectAsync ();
         Task DisconnectAsync ();
     }

@@ -1,10 +1,10 @@
-using Quabelix.Util.WebApi.Authentication;
+using System.Net.Http;
 
 namespace Quabelix.McuApi
 {
     public interface IMcuCallFactory
     {
-        IInternalMcuCall Create (string nodeAddress, string callId, string conf, string token, ICertificateValidator validator);
+        IInternalMcuCall Create (string nodeAddress, string callId, string conf, string token, HttpMessageHandler messageHandler);
         void Release (IInternalMcuCall mcuCall);
     }
 }

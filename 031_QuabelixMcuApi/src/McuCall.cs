@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Http;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Quabelix.Logging;
 using Quabelix.McuApi.Protocol;
-using Quabelix.Util;
-using Quabelix.Util.WebApi.Authentication;
-using Quabelix.Util.WebApi.Logging;
+using Quabelix.Threading.Tasks;
 
 namespace Quabelix.McuApi
 {
@@ -35,11 +32,10 @@ namespace Quabelix.McuApi
             string callId,
             string conf,
             string token,
-            ICertificateValidator validator,
+            HttpMessageHandler messageHandler,
             IMiniReactor reactor,
             IMcuCallClientFactory clientFactory,
-            ILogger logger,
-            ILoggerFactory loggerFactory)
+            ILogger logger)
         {
             CallId = callId;
             Logger = logger;
@@ -47,29 +43,12 @@ namespace Quabelix.McuApi
             this.reactor = reactor;
             this.clientFactory = clientFactory;
 
-            var httpMessageHandlerLogger =
-                loggerFactory.Create(string.Join(".", GetType().FullName, nameof(LoggingMessageHandler)));
-            var loggingHandler = new LoggingMessageHandler(
-                httpMessageHandlerLogger,
-                new LoggingRedactor(
-                    LoggingRedactor.FindToken,
-                    LoggingRedactor.FindTokenHeader,
-                    LoggingRedactor.FindCryptoKeys))
-            {
-                InnerHandler = new HttpClientHandler
-                {
-                    ClientCertificateOptions = ClientCertificateOption.Manual,
-                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
-                        validator.Validate(cert, certChain, policyErrors),
-                },
-            };
-
             client = clientFactory.Create(
                 nodeAddress,
                 callId,
                 conf,
                 token,
-                loggingHandler);
+                messageHandler);
 
             client.Disconnected += OnClientDisconnected;
             client.RosterUpdated += OnClientRosterUpdated;
@@ -77,13 +56,13 @@ namespace Quabelix.McuApi
 
         public event EventHandler<EventArgs> Inactive;
         public event EventHandler<EventArgs> Connected;
-        public event EventHandler<EventArgs> Disconnected;
+        public event EventHandler<McuCallDisconnectedEventArgs> Disconnected;
         public event EventHandler<RosterUpdatedEventArgs> RosterUpdated;
         public event EventHandler<EventArgs> PresentationStart;
         public event EventHandler<EventArgs> PresentationStop;
 
         public void Ack() =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 if (IsDying)
                 {
@@ -96,7 +75,7 @@ namespace Quabelix.McuApi
             });
 
         public void Events(List<object> events) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 if (IsDying)
                 {
@@ -118,7 +97,7 @@ namespace Quabelix.McuApi
             });
 
         public void Accept(MediaData localMedia) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 if (IsDying)
                 {
@@ -134,7 +113,7 @@ namespace Quabelix.McuApi
             });
 
         public void SendRosterUpdate(RosterUpdate rosterUpdate) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 if (IsDying)
                 {
@@ -146,7 +125,7 @@ namespace Quabelix.McuApi
             });
 
         public void SendRecordingStateUpdate(bool isRecorded) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 if (IsDying)
                 {
@@ -158,7 +137,7 @@ namespace Quabelix.McuApi
             });
 
         public void SendLobbyStateUpdate(bool isInLobby) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 if (IsDying)
                 {
@@ -169,8 +148,20 @@ namespace Quabelix.McuApi
                 client.SendLobbyStateUpdate(isInLobby);
             });
 
+        public void SendTranscriptionStateUpdate(bool isTranscribing) =>
+            reactor.Run(() =>
+            {
+                if (IsDying)
+                {
+                    return;
+                }
+
+                Debug.Assert(IsConnected, "The call was not accepted");
+                client.SendTranscriptionStateUpdate(isTranscribing);
+            });
+
         public Task RejectAsync() =>
-            reactor.SerializeActionAsync(async () =>
+            reactor.RunAndAwaitAsync(async () =>
             {
                 if (!TrySetDying())
                 {
@@ -184,20 +175,21 @@ namespace Quabelix.McuApi
                 Inactive?.Invoke(this, EventArgs.Empty);
             });
 
-        public Task DisconnectAsync() =>
-            reactor.SerializeActionAsync(async () =>
+        public Task DisconnectAsync(string reason) =>
+            reactor.RunAndAwaitAsync(async () =>
             {
                 if (!TrySetDying())
                 {
                     return;
                 }
 
+                Logger.Info().Message("Disconnecting").Add("Reason", reason).Add("CallId", CallId).Write();
                 await (IsConnected
                     ? client.DisconnectAsync()
                     : client.RejectAsync()).ConfigureAwait(false);
 
                 Shutdown();
-                Disconnected?.Invoke(this, EventArgs.Empty);
+                Disconnected?.Invoke(this, new McuCallDisconnectedEventArgs(reason));
                 Inactive?.Invoke(this, EventArgs.Empty);
             });
 
@@ -212,7 +204,7 @@ namespace Quabelix.McuApi
         }
 
         private void OnClientDisconnected(object sender, EventArgs e) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 Logger.Debug().Message("Client disconnected").Add("CallId", CallId).Write();
 
@@ -222,12 +214,12 @@ namespace Quabelix.McuApi
                 }
 
                 Shutdown();
-                Disconnected?.Invoke(this, EventArgs.Empty);
+                Disconnected?.Invoke(this, new McuCallDisconnectedEventArgs(null));
                 Inactive?.Invoke(this, EventArgs.Empty);
             });
 
         private void OnClientRosterUpdated(object sender, RosterUpdatedEventArgs e) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 if (IsDying)
                 {
@@ -255,11 +247,11 @@ namespace Quabelix.McuApi
                     {
                         Logger.Error().Message("Received call_disconnected before disconnect initiated")
                             .Add("CallId", CallId).Write();
-                        reactor.HandleTaskContinuation(DisconnectAsync());
+                        reactor.HandleTaskContinuation(DisconnectAsync(eventType));
                     }
                     break;
                 case "disconnect":
-                    reactor.HandleTaskContinuation(DisconnectAsync());
+                    reactor.HandleTaskContinuation(DisconnectAsync(eventType));
                     break;
                 case "presentation_start":
                     PresentationStart?.Invoke(this, EventArgs.Empty);

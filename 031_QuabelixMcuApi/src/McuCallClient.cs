@@ -7,8 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Quabelix.Logging;
 using Quabelix.McuApi.Protocol;
+using Quabelix.Threading.Tasks;
 using Quabelix.Util;
-using Quabelix.Util.WebApi;
 
 namespace Quabelix.McuApi
 {
@@ -85,7 +85,7 @@ namespace Quabelix.McuApi
         public event EventHandler<EventArgs> Disconnected;
 
         public void Accept(MediaData localMedia) =>
-            reactor.SerializeAction(async () =>
+            reactor.Run(async () =>
             {
                 if (isDying)
                 {
@@ -107,7 +107,7 @@ namespace Quabelix.McuApi
             });
 
         public void SendRosterUpdate(RosterUpdate rosterUpdate) =>
-            reactor.SerializeAction(async () =>
+            reactor.Run(async () =>
             {
                 if (isDying)
                 {
@@ -123,7 +123,7 @@ namespace Quabelix.McuApi
             });
 
         public void SendRecordingStateUpdate(bool isRecorded) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 return isDying
                     ? Task.CompletedTask
@@ -131,11 +131,19 @@ namespace Quabelix.McuApi
             });
 
         public void SendLobbyStateUpdate(bool isInLobby) =>
-            reactor.SerializeAction(() =>
+            reactor.Run(() =>
             {
                 return isDying
                     ? Task.CompletedTask
                     : SendLobbyStateUpdateAsync(isInLobby);
+            });
+
+        public void SendTranscriptionStateUpdate(bool isTranscribing) =>
+            reactor.Run(() =>
+            {
+                return isDying
+                    ? Task.CompletedTask
+                    : SendTranscriptionStateUpdateAsync(isTranscribing);
             });
 
         /// <summary>
@@ -145,7 +153,7 @@ namespace Quabelix.McuApi
         public async Task DisconnectAsync()
         {
             // The ordering between the two actions must be preserved
-            var isAlreadyDisconnecting = await reactor.SerializeActionAsync(() =>
+            var isAlreadyDisconnecting = await reactor.RunAndAwaitAsync(() =>
             {
                 if (!TrySetDying())
                 {
@@ -163,7 +171,7 @@ namespace Quabelix.McuApi
             }
 
             await refreshTokenTask.ConfigureAwait(false);
-            await reactor.SerializeActionAsync(async () =>
+            await reactor.RunAndAwaitAsync(async () =>
             {
                 await DisconnectRequestAsync().ConfigureAwait(false);
                 await SendReleaseTokenRequestAsync().ConfigureAwait(false);
@@ -172,7 +180,7 @@ namespace Quabelix.McuApi
         }
 
         public Task RejectAsync() =>
-            reactor.SerializeActionAsync(async () =>
+            reactor.RunAndAwaitAsync(async () =>
             {
                 if (!TrySetDying())
                 {
@@ -216,7 +224,7 @@ namespace Quabelix.McuApi
                         .ConfigureAwait(false);
 
                     // Lock on TaskScheduler such that we do not start a refresh after we have sent the release token
-                    var tokenRefreshSucceeded = await reactor.SerializeActionAsync(async () =>
+                    var tokenRefreshSucceeded = await reactor.RunAndAwaitAsync(async () =>
                     {
                         if (isDying)
                         {
@@ -367,6 +375,25 @@ namespace Quabelix.McuApi
                 .Add("IsInLobby", isInLobby).Add("RawResponse", rawResponse).Add("CallId", callId).Write();
         }
 
+        private async Task SendTranscriptionStateUpdateAsync(bool isTranscribing)
+        {
+            var transcriptionUri = new Uri(callRestResourceUri, "transcription");
+            var request = new TranscriptionStateUpdateRequest(isTranscribing);
+            var (success, rawResponse, _) =
+                await SendApiRequestAsync<object>(transcriptionUri, request).ConfigureAwait(false);
+
+            if (!success)
+            {
+                Logger.Warn().Message("Transcription state change failed")
+                    .Add("IsTranscribing", isTranscribing).Add("RawResponse", rawResponse).Add("CallId", callId).Write();
+                OnSendApiRequestFailed();
+                return;
+            }
+
+            Logger.Debug().Message("Transcription state changed")
+                .Add("IsTranscribing", isTranscribing).Add("RawResponse", rawResponse).Add("CallId", callId).Write();
+        }
+
         private Task<(bool, string, TResult)> SendApiRequestAsync<TResult>(
             Uri resourceUri, object request = null, CancellationToken cancellationToken = default) =>
             httpClient.SendApiRequestAsync<TResult>(resourceUri, token, request, cancellationToken);
@@ -389,7 +416,7 @@ namespace Quabelix.McuApi
                 await refreshTokenTask.ConfigureAwait(false);
             }
 
-            reactor.SerializeAction(RequestFailedDisconnectedActionAsync);
+            reactor.Run(RequestFailedDisconnectedActionAsync);
         }
 
         private void RequestFailedDisconnectedActionAsync()

@@ -12,7 +12,7 @@ namespace Quabelix.Util
 {
     public static class HashCodeUtil
     {
-        public static int GetHashCodeForUnorderedSequence<T>(IEnumerable<T> seq)
+        public static int GetHashCodeForUnorderedSequence<T>(this IEnumerable<T> seq)
         {
             if (seq == null)
             {
@@ -30,7 +30,7 @@ namespace Quabelix.Util
             return finalHashCode;
         }
 
-        public static int GetHashCodeForOrderedSequence<T>(IEnumerable<T> seq)
+        public static int GetHashCodeForOrderedSequence<T>(this IEnumerable<T> seq)
         {
             if (seq == null)
             {

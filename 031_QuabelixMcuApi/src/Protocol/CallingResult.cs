@@ -3,9 +3,9 @@ using System.Runtime.Serialization;
 namespace Quabelix.McuApi.Protocol
 {
     [DataContract]
-    public sealed class CallingResult
+    public sealed class CallingResult<TResult>
     {
-        public CallingResult (bool succeeded, object result, string version)
+        public CallingResult (bool succeeded, TResult result, string version)
         {
             Succeeded = succeeded;
             Result = result;
@@ -16,7 +16,7 @@ namespace Quabelix.McuApi.Protocol
         public bool Succeeded { get; }
 
         [DataMember (Name = "result")]
-        public object Result { get; }
+        public TResult Result { get; }
 
         [DataMember (Name = "version")]
         public string Version { get; }
