@@ -176,7 +176,8 @@ namespace Quabelix.Tests
             call.Accept(LocalMedia());
 
             Assert.Null((await disconnected.WithTimeout()).DisconnectReason);
-            Assert.False(handler.Ack(Wire<AckData>(new JObject { ["participant_uuid"] = call.CallId })).Succeeded);
+            ReceivedRequest refused = Assert.Single(mcu.Requests, r => r.Token == "not-a-token-the-mcu-gave");
+            Assert.Equal(("request_token", 403), (refused.Resource, refused.Status));
         }
 
         private async Task<(IncomingCallData Incoming, IMcuCall Call)> IncomingAsync(string calledDeviceType)
