@@ -71,7 +71,7 @@ namespace McuStandIn
         public string Response { get; internal set; } = "";
 
         public override string ToString() =>
-            $"{ConferenceAlias}/{(ParticipantUuid == null ? "" : ParticipantUuid + "/")}{Resource} {Body?.ToString(Newtonsoft.Json.Formatting.None)} -> {Status} {Response}";
+            $"{(ConferenceAlias.Length == 0 ? "" : ConferenceAlias + "/")}{(ParticipantUuid == null ? "" : ParticipantUuid + "/")}{Resource} {Body?.ToString(Newtonsoft.Json.Formatting.None)} -> {Status} {Response}";
     }
 
     public sealed class McuServer : IDisposable
