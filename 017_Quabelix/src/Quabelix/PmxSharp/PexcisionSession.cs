@@ -11,7 +11,7 @@ using System;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using static Quabelix.Util;
+using static Quabelix.PmxSharp.Util;
 
 namespace Quabelix.PmxSharp
 {

@@ -3,7 +3,7 @@
  * starts it at OK before handing it to native code, and equality and hashing look only at Reason.
  */
 using System;
-using static Quabelix.Util;
+using Quabelix.Util;
 
 namespace Quabelix.PmxSharp
 {

@@ -13,7 +13,8 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Quabelix.Logging;
-using static Quabelix.Util;
+using Quabelix.Util;
+using static Quabelix.PmxSharp.Util;
 
 namespace Quabelix.PmxSharp
 {

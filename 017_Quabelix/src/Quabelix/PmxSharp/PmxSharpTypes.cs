@@ -72,7 +72,7 @@ namespace Quabelix.PmxSharp
         RTMP_DISCONNECT,
     }
 
-    public enum PexcisionSessionStateChangedReason
+    public enum PexcisionSessionStateChangeReason
     {
         OK,
         STOPPED,
@@ -84,12 +84,12 @@ namespace Quabelix.PmxSharp
     /// </summary>
     public readonly struct PexcisionSessionStateChangedResult : IEquatable<PexcisionSessionStateChangedResult>
     {
-        public PexcisionSessionStateChangedResult(PexcisionSessionStateChangedReason reason)
+        public PexcisionSessionStateChangedResult(PexcisionSessionStateChangeReason reason)
         {
             Reason = reason;
         }
 
-        public PexcisionSessionStateChangedReason Reason { get; }
+        public PexcisionSessionStateChangeReason Reason { get; }
 
         public static bool operator ==(PexcisionSessionStateChangedResult left, PexcisionSessionStateChangedResult right) => left.Equals(right);
         public static bool operator !=(PexcisionSessionStateChangedResult left, PexcisionSessionStateChangedResult right) => !(left == right);

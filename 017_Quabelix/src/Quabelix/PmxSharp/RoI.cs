@@ -55,7 +55,7 @@ namespace Quabelix.PmxSharp
 		/// </summary>
 		public override bool Equals(object obj) => obj is RoI && this.Equals((RoI)obj);
 		public override int GetHashCode() =>
-			Util.DefaultHashCodeBuilder.Hash(this.x, this.y, this.width, this.height);
+			Quabelix.Util.DefaultHashCodeBuilder.Hash(this.x, this.y, this.width, this.height);
 		#endregion
 	}
 }

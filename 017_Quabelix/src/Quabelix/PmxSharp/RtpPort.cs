@@ -3,7 +3,7 @@
  */
 using System;
 using System.Net;
-using static Quabelix.Util;
+using Quabelix.Util;
 
 namespace Quabelix.PmxSharp
 {

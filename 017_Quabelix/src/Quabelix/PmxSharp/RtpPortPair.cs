@@ -2,7 +2,7 @@
  * Value pair of an RTP endpoint and an RTCP endpoint, equal when both RtpPort members are equal.
  */
 using System;
-using static Quabelix.Util;
+using Quabelix.Util;
 
 namespace Quabelix.PmxSharp
 {

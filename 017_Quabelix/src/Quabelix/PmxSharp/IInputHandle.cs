@@ -1,0 +1,10 @@
+namespace Quabelix.PmxSharp
+{
+	/// <summary>
+	/// What an output is connected from.
+	/// </summary>
+	public interface IInputHandle
+	{
+		uint Id { get; }
+	}
+}

@@ -1,0 +1,6 @@
+namespace Quabelix.PmxSharp
+{
+	public interface IPexcisionVideoOutput : IOutput
+	{
+	}
+}

@@ -1,0 +1,8 @@
+namespace Quabelix.PmxSharp
+{
+	public enum MediaType
+	{
+		Audio,
+		Video,
+	}
+}

@@ -1,0 +1,7 @@
+namespace Quabelix.PmxSharp
+{
+	public enum PacingStrategy
+	{
+		BitRate,
+	}
+}

@@ -1,0 +1,9 @@
+namespace Quabelix.PmxSharp
+{
+	/// <summary>
+	/// A pexcision session's state, as the native engine numbers it.
+	/// </summary>
+	public enum State
+	{
+	}
+}
