@@ -1,0 +1,9 @@
+using System;
+
+namespace Quabelix.TeamsSDK.Media.Session.Streams
+{
+    public interface IAudioReceiveStream
+    {
+        event EventHandler<AudioBufferReceivedEventArgs> AudioBufferReceived;
+    }
+}
