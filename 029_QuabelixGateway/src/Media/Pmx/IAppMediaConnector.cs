@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Quabelix.Gateway.Media.Pmx
 {
-    public interface IAppMediaConnector : IMediaCallLeg, IMediaEndpoint, IDisposable
+    public interface IAppMediaConnector : IMediaCallLeg, IAppMediaEndpoint, IDisposable
     {
         event AppVsrSentEventHandler VideoVsrSent;
         event AppVsrSentEventHandler PresentationVsrSent;

@@ -6,7 +6,7 @@ using System.Collections.Immutable;
 
 namespace Quabelix.Gateway.Media.Pmx
 {
-    public interface IRtpMediaConnector : IMediaCallLeg, IMediaEndpoint, IDisposable
+    public interface IRtpMediaConnector : IMediaCallLeg, IRtpMediaEndpoint, IDisposable
     {
         event EventHandler<VsrReceivedEventArgs> VsrReceived;
 

@@ -1,3 +1,4 @@
+using System;
 using Quabelix.AppServices;
 using Quabelix.Gateway.Service;
 

@@ -325,7 +325,7 @@ namespace Quabelix.Gateway.Media.Pmx
             audioInput.DisableVad(true);
 
             videoSession.AddInputCodec(VideoRecvDesc.Codec, (byte) VideoRecvDesc.PayloadType);
-            uint videoInputSsrc = remoteVideoStreamSsrcs[0][0].Ssrc;
+            uint videoInputSsrc = remoteVideoStreamSsrcs.FirstOrDefault()?.FirstOrDefault()?.Ssrc ?? 0;
             for (uint i = 0; i < videoInputs.Length; ++i)
             {
                 uint ssrc = videoInputSsrc + i * 2;
@@ -428,9 +428,15 @@ namespace Quabelix.Gateway.Media.Pmx
 
         private void OnVsrReceived(Vsr vsr)
         {
+            // Called on a media engine thread: a VSR for a stream we don't know is logged, not thrown.
+            if (!remoteVideoSsrcToStreamIdxMap.TryGetValue(vsr.Ssrc, out int streamIdx))
+            {
+                Logger.Warn(logOp => logOp.Message("Received VSR for unknown SSRC").Add("Ssrc", vsr.Ssrc));
+                return;
+            }
+
             LogReceivedVsr(vsr);
 
-            int streamIdx = remoteVideoSsrcToStreamIdxMap[vsr.Ssrc];
             var vsrEntries = ImmutableList.ToImmutableList(vsr.Entries.Select(pmxVsrEntry => new VsrEntry(
                 pmxVsrEntry.MaxWidth,
                 pmxVsrEntry.MaxHeight,

@@ -4,6 +4,12 @@ namespace Quabelix.Gateway.Media.Pmx
 {
     public readonly struct RtpPayloadType : IEquatable<RtpPayloadType>
     {
+        public static readonly RtpPayloadType dynamic96 = new RtpPayloadType(96);
+        public static readonly RtpPayloadType dynamic97 = new RtpPayloadType(97);
+        public static readonly RtpPayloadType dynamic98 = new RtpPayloadType(98);
+        public static readonly RtpPayloadType dynamic99 = new RtpPayloadType(99);
+        public static readonly RtpPayloadType dynamic100 = new RtpPayloadType(100);
+
         public RtpPayloadType(byte pt)
         {
             Value = pt;

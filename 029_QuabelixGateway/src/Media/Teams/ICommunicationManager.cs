@@ -1,7 +1,6 @@
 using System;
 
 using Microsoft.Graph.Communications.Calls;
-using Microsoft.Graph.Communications.Calls.Media;
 using Microsoft.Skype.Bots.Media;
 
 using Quabelix.TeamsSDK.Media.Session.Streams;

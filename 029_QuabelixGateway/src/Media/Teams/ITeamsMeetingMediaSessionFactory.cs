@@ -2,7 +2,6 @@ using System;
 
 using Microsoft.Graph.Communications.Calls;
 
-using Quabelix.Calling;
 using Quabelix.Gateway.Media.Pmx;
 using Quabelix.Logging;
 

@@ -151,7 +151,7 @@ namespace Quabelix.Gateway.Media.Teams
 				Logger.Debug()
 					.Message("Disposing")
 					.Add("dying", dying)
-					.Caller();
+					.Write();
 
 				communicationManager.VideoSender.VideoKeyFrameRequest -= SimulcastVideoSenderSimulcastVideoKeyFrameRequest;
 				communicationManager.VideoSender.VideoSourceRequest -= SimulcastVideoSenderSimulcastVideoSourceRequest;
@@ -198,7 +198,7 @@ namespace Quabelix.Gateway.Media.Teams
 					.Add("Width", e.Width)
 					.Add("Height", e.Height)
 					.Add("FrameRate", (float) e.FrameRate.FpsN / e.FrameRate.FpsD)
-					.Caller();
+					.Write();
 				return;
 			}
 
@@ -212,7 +212,7 @@ namespace Quabelix.Gateway.Media.Teams
 
 			if (baseTimestamp == 0)
 			{
-				baseTimestamp = MediaPlatform.GetCurrentTimestamp();
+				baseTimestamp = Microsoft.Skype.Bots.Media.MediaPlatform.GetCurrentTimestamp();
 			}
 
 			return baseTimestamp + time;
@@ -228,7 +228,7 @@ namespace Quabelix.Gateway.Media.Teams
 					.Add("Width", e.Width)
 					.Add("Height", e.Height)
 					.Add("FrameRate", (float) e.FrameRate.FpsN / e.FrameRate.FpsD)
-					.Caller();
+					.Write();
 				return;
 			}
 
