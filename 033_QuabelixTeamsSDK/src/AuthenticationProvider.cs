@@ -33,9 +33,17 @@ namespace Quabelix.TeamsSDK
     public class AuthenticationProvider : IRequestAuthenticationProvider
     {
         /// <summary>
-        /// Source of the OpenID configuration whose signing keys check inbound tokens.
+        /// Source of the OpenID configuration whose signing keys check inbound tokens (appSettings
+        /// "OpenIdConfigurationUrl").
         /// </summary>
-        private const string AuthDomain = "https://api.aps.skype.com/v1/.well-known/OpenIdConfiguration";
+        private static readonly string AuthDomain =
+            System.Configuration.ConfigurationManager.AppSettings["OpenIdConfigurationUrl"] ?? "https://api.aps.skype.com/v1/.well-known/OpenIdConfiguration";
+
+        /// <summary>
+        /// Sign-in authority, {0} standing for the tenant (appSettings "SignInAuthority"). An authority
+        /// set there is not one the public cloud knows, so it is not validated against the cloud.
+        /// </summary>
+        private static readonly string SignInAuthority = System.Configuration.ConfigurationManager.AppSettings["SignInAuthority"];
 
         /// <summary>
         /// Claim type whose value is returned as the tenant ID of a valid inbound request.
@@ -78,7 +86,7 @@ namespace Quabelix.TeamsSDK
         {
             // A new context is created on each call for the tenant's authority; a blank tenant
             // uses the common authority.
-            var context = new AuthenticationContext(GetAuthorityForTenant(tenant));
+            var context = new AuthenticationContext(GetAuthorityForTenant(tenant), SignInAuthority == null);
 
             var creds = new ClientCredential(
                 this.AppAuthConfig.AppId.ToString(),
@@ -169,7 +177,7 @@ namespace Quabelix.TeamsSDK
             // Null, empty or whitespace tenants fall back to "common"; any other value is inserted
             // verbatim as the authority's path segment.
             tenant = string.IsNullOrWhiteSpace(tenant) ? "common" : tenant;
-            return string.Format(CultureInfo.InvariantCulture, "https://login.microsoftonline.com/{0}", tenant);
+            return string.Format(CultureInfo.InvariantCulture, SignInAuthority ?? "https://login.microsoftonline.com/{0}", tenant);
         }
 
         private async Task RefreshOpenIdConfigIfNecessaryAsync()

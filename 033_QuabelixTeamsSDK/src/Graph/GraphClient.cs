@@ -42,7 +42,7 @@ namespace Quabelix.TeamsSDK.Graph
                 .GetAsync(cancellationToken)
                 .ConfigureAwait(false);
 
-            return meetingsCollectionResponse.First();
+            return meetingsCollectionResponse.FirstOrDefault();
         }
 
         /// <inheritdoc />

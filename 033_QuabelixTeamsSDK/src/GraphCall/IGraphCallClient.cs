@@ -1,4 +1,4 @@
-namespace Quabelix.TeamsSDK.GraphCall
+namespace Quabelix.TeamsSDK.Graph.Call
 {
     using System;
     using System.Threading;
@@ -11,12 +11,6 @@ namespace Quabelix.TeamsSDK.GraphCall
         Guid ClientId { get; }
 
         Guid AppId { get; }
-
-        Task<OnlineMeeting> GetOnlineMeetingAsync(
-            Guid msScenarioId,
-            string tenantId,
-            string meetingId,
-            CancellationToken cancellationToken = default(CancellationToken));
 
         Task<ICall> JoinMeetingAsync(
             IGraphCallHandler callHandler,
@@ -36,26 +30,5 @@ namespace Quabelix.TeamsSDK.GraphCall
             string tenantId,
             string objectId,
             CancellationToken cancellationToken = default(CancellationToken));
-
-        Task<(string, string)> GetUserIdByEmailAsync(
-            Guid msScenarioId,
-            string tenantId,
-            string email);
-
-        Task<string> GetEmailByIdAsync(
-            Guid msScenarioId,
-            string tenantId,
-            string id);
-
-        Task<OnlineMeeting> CreateMeetingAsync(
-            Guid msScenarioId,
-            string tenantId,
-            OnlineMeeting onlineMeeting,
-            CancellationToken cancellationToken = default(CancellationToken));
-
-        Task<System.IO.Stream> GetAvatarStreamAsync(
-            Guid msScenarioId,
-            string tenantId,
-            string id);
     }
 }

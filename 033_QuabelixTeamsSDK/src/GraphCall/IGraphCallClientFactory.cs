@@ -1,4 +1,4 @@
-namespace Quabelix.TeamsSDK.GraphCall
+namespace Quabelix.TeamsSDK.Graph.Call
 {
     using Microsoft.Graph.Communications.Client.Authentication;
 
@@ -7,7 +7,5 @@ namespace Quabelix.TeamsSDK.GraphCall
         IInternalGraphCallClient Create(
             GraphCallClientConfig config,
             IRequestAuthenticationProvider authenticationProvider);
-
-        void Release(IInternalGraphCallClient graphCallClient);
     }
 }

@@ -1,4 +1,4 @@
-namespace Quabelix.TeamsSDK.GraphCall
+namespace Quabelix.TeamsSDK.Graph.Call
 {
     using Microsoft.Graph;
 

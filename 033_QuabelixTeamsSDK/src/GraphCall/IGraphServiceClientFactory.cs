@@ -1,4 +1,4 @@
-namespace Quabelix.TeamsSDK.GraphCall
+namespace Quabelix.TeamsSDK.Graph
 {
     using System;
     using Microsoft.Graph;
@@ -7,7 +7,7 @@ namespace Quabelix.TeamsSDK.GraphCall
     public interface IGraphServiceClientFactory
     {
         IGraphServiceClient CreateGraphServiceClient(
-            string baseUrl,
+            Uri baseUrl,
             string tenantId,
             Guid msScenarioId,
             IRequestAuthenticationProvider requestAuthenticationProvider,

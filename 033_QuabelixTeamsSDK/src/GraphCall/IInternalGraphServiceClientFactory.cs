@@ -1,4 +1,4 @@
-namespace Quabelix.TeamsSDK.GraphCall
+namespace Quabelix.TeamsSDK.Graph.Internal
 {
     using Microsoft.Graph;
 

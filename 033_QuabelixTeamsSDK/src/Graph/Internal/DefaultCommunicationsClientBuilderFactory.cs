@@ -8,5 +8,9 @@ namespace Quabelix.TeamsSDK.Graph.Internal
 		{
 			return new CommunicationsClientBuilder(appName, appId);
 		}
+
+		public void Release(ICommunicationsClientBuilder commsClientBuilder)
+		{
+		}
 	}
 }

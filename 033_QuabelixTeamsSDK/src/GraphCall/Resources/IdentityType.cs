@@ -1,4 +1,4 @@
-namespace Quabelix.TeamsSDK.GraphCall.Resources
+namespace Quabelix.TeamsSDK.Graph.Call.Resources
 {
     using Microsoft.Graph;
     using Newtonsoft.Json;
@@ -26,5 +26,7 @@ namespace Quabelix.TeamsSDK.GraphCall.Resources
         Phone,
         [EnumMember(Value = "device")]
         Device,
+        [EnumMember(Value = "spoolUser")]
+        SpoolUser,
     }
 }

@@ -1,4 +1,4 @@
-namespace Quabelix.TeamsSDK.GraphCall.Resources
+namespace Quabelix.TeamsSDK.Graph.Call.Resources
 {
     using MSGraph = Microsoft.Graph;
 

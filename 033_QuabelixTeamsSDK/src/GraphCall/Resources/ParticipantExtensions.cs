@@ -1,5 +1,6 @@
-namespace Quabelix.TeamsSDK.GraphCall.Resources
+namespace Quabelix.TeamsSDK.Graph.Call.Resources
 {
+    using Quabelix.TeamsSDK.Graph.Call.Resources.Internal;
     using System.Globalization;
     using System.Linq;
     using Microsoft.Graph;
