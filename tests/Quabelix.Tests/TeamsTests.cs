@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Configuration;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -31,27 +29,10 @@ namespace Quabelix.Tests
         private static readonly Uri ServiceUrl = new Uri("https://127.0.0.1/v1.0/");
         private static readonly Guid AppId = Guid.NewGuid();
 
-        private static readonly string DirectoryPath =
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["TeamsStandInDirectory"]);
-
-        private static readonly JObject Directory = JObject.Parse(@"{
-  users: [
-    { id: 'u-ada', mail: 'ada@contoso.test', displayName: 'Ada Lovelace' },
-    { id: 'u-alan', mail: 'alan@contoso.test', displayName: 'Alan Turing' }
-  ],
-  meetings: [
-    { id: 'm-1', vtcId: '1001', tenantId: 'tenant-1', organizer: 'u-ada',
-      participants: [ { id: 'p-ada', user: 'u-ada' }, { id: 'p-guest', guest: 'Visitor' } ] },
-    { id: 'm-2', vtcId: '1002', tenantId: 'tenant-1', organizer: 'u-ada', participants: [ { id: 'p-ada', user: 'u-ada' } ] },
-    { id: 'm-3', vtcId: '1003', tenantId: 'tenant-1', organizer: 'u-alan', participants: [ { id: 'p-alan', user: 'u-alan' } ] }
-  ]
-}");
-
         private static readonly Lazy<(IRequestAuthenticationProvider Bot, IRequestAuthenticationProvider Platform, IInternalGraphCallClient CallClient)> Setup =
             new Lazy<(IRequestAuthenticationProvider, IRequestAuthenticationProvider, IInternalGraphCallClient)>(() =>
             {
-                SignInStandInHost.EnsureStarted();
-                File.WriteAllText(DirectoryPath, Directory.ToString());
+                StandIns.Start();
                 var authenticationProviderFactory = new DefaultAuthenticationProviderFactory(NullLoggerFactory.Instance);
                 IRequestAuthenticationProvider bot = authenticationProviderFactory.Create(new AppAuthenticationConfig(AppId, Secret("bot-secret"), "https://graph.microsoft.com"));
 
@@ -85,16 +66,16 @@ namespace Quabelix.Tests
             Assert.Equal("added self Room 1", watcher.Next());
             Assert.Equal("added Ada Lovelace user:u-ada", watcher.Next());
 
-            JObject changed = (JObject)Directory.DeepClone();
+            JObject changed = (JObject)StandIns.TeamsDirectory.DeepClone();
             ((JArray)changed["meetings"][1]["participants"]).Add(JObject.Parse("{ id: 'p-alan', user: 'u-alan' }"));
             try
             {
-                File.WriteAllText(DirectoryPath, changed.ToString());
+                StandIns.WriteTeamsDirectory(changed);
                 Assert.Equal("added Alan Turing user:u-alan", watcher.Next());
             }
             finally
             {
-                File.WriteAllText(DirectoryPath, Directory.ToString());
+                StandIns.WriteTeamsDirectory(StandIns.TeamsDirectory);
             }
 
             Assert.Equal("removed Alan Turing user:u-alan", watcher.Next());
@@ -218,19 +199,5 @@ namespace Quabelix.Tests
                     : converted.DisplayName + " " + converted.GetPrimaryIdentityId();
             }
         }
-    }
-
-    /// <summary>Starts the sign-in stand-in once per test run, where the test settings expect it.</summary>
-    internal static class SignInStandInHost
-    {
-        private static readonly Lazy<SignInStandIn.SignInService> Service = new Lazy<SignInStandIn.SignInService>(() =>
-        {
-            int port = new Uri(ConfigurationManager.AppSettings["OpenIdConfigurationUrl"]).Port;
-            var service = new SignInStandIn.SignInService(port, "https://graph.microsoft.com", SignInStandIn.LoopbackCertificate.Ensure(SignInStandIn.LoopbackCertificate.DefaultFolder));
-            service.Start();
-            return service;
-        });
-
-        public static void EnsureStarted() => _ = Service.Value;
     }
 }

@@ -1,0 +1,44 @@
+using System;
+using System.Configuration;
+using System.IO;
+using Newtonsoft.Json.Linq;
+
+namespace Quabelix.Tests
+{
+    /// <summary>
+    /// The stand-ins the tests run against, set up once per test run where the test settings
+    /// (App.config) expect them: the sign-in stand-in, and the Teams stand-in's directory file.
+    /// </summary>
+    internal static class StandIns
+    {
+        /// <summary>The Teams directory every test starts from: users, and meetings of tenant-1.</summary>
+        public static readonly JObject TeamsDirectory = JObject.Parse(@"{
+  users: [
+    { id: 'u-ada', mail: 'ada@contoso.test', displayName: 'Ada Lovelace' },
+    { id: 'u-alan', mail: 'alan@contoso.test', displayName: 'Alan Turing' }
+  ],
+  meetings: [
+    { id: 'm-1', vtcId: '1001', tenantId: 'tenant-1', organizer: 'u-ada',
+      participants: [ { id: 'p-ada', user: 'u-ada' }, { id: 'p-guest', guest: 'Visitor' } ] },
+    { id: 'm-2', vtcId: '1002', tenantId: 'tenant-1', organizer: 'u-ada', participants: [ { id: 'p-ada', user: 'u-ada' } ] },
+    { id: 'm-3', vtcId: '1003', tenantId: 'tenant-1', organizer: 'u-alan', participants: [ { id: 'p-alan', user: 'u-alan' } ] }
+  ]
+}");
+
+        private static readonly Lazy<SignInStandIn.SignInService> SignIn = new Lazy<SignInStandIn.SignInService>(() =>
+        {
+            int port = new Uri(ConfigurationManager.AppSettings["OpenIdConfigurationUrl"]).Port;
+            var service = new SignInStandIn.SignInService(port, "https://graph.microsoft.com", SignInStandIn.LoopbackCertificate.Ensure(SignInStandIn.LoopbackCertificate.DefaultFolder));
+            service.Start();
+            WriteTeamsDirectory(TeamsDirectory);
+            return service;
+        });
+
+        public static void Start() => _ = SignIn.Value;
+
+        public static void WriteTeamsDirectory(JObject directory) =>
+            File.WriteAllText(
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["TeamsStandInDirectory"]),
+                directory.ToString());
+    }
+}
