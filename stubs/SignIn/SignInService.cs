@@ -25,6 +25,7 @@ namespace SignInStandIn
         private readonly X509Certificate2 certificate;
         private readonly string issuer;
         private readonly string keyId;
+        private volatile bool stopped;
 
         public SignInService(int port, string issuer, X509Certificate2 certificate)
         {
@@ -43,7 +44,11 @@ namespace SignInStandIn
             Task.Run(AcceptLoopAsync);
         }
 
-        public void Dispose() => listener.Stop();
+        public void Dispose()
+        {
+            stopped = true;
+            listener.Stop();
+        }
 
         private async Task AcceptLoopAsync()
         {
@@ -54,11 +59,7 @@ namespace SignInStandIn
                 {
                     client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
                 }
-                catch (Exception) when (!listener.Server.IsBound)
-                {
-                    return;
-                }
-                catch (ObjectDisposedException)
+                catch (Exception) when (stopped)
                 {
                     return;
                 }
