@@ -20,6 +20,9 @@ namespace Quabelix.TeamsConnectorAutoScale
             ExecutionContext context)
         {
             var azureEnvironment = AzureEnvironment.FromName(Environment.GetEnvironmentVariable("AzureEnvironment")) ?? AzureEnvironment.FromName("AzureGlobalCloud");
+            var resourceManagerEndpoint = Environment.GetEnvironmentVariable("AzureResourceManagerEndpoint");
+            if (!string.IsNullOrEmpty(resourceManagerEndpoint))
+                azureEnvironment = new AzureEnvironment { Name = azureEnvironment.Name, AuthenticationEndpoint = azureEnvironment.AuthenticationEndpoint, ResourceManagerEndpoint = resourceManagerEndpoint, GraphEndpoint = azureEnvironment.GraphEndpoint, ManagementEndpoint = azureEnvironment.ManagementEndpoint, StorageEndpointSuffix = azureEnvironment.StorageEndpointSuffix, KeyVaultSuffix = azureEnvironment.KeyVaultSuffix };
             TeamsConnectorAutoScaleConfig config = new TeamsConnectorAutoScaleConfig(
                 Environment.GetEnvironmentVariable("ScaleSetId"),
                 Environment.GetEnvironmentVariable("LookupTimeInMin"),
