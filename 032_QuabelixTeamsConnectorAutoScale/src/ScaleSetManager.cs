@@ -50,7 +50,7 @@ namespace Quabelix.TeamsConnectorAutoScale
             }
 
             var metrics = rows.GroupBy(row => row.Properties["Host"].StringValue)
-                              .ToDictionary(node => node.Key, node => node.Average(row => row.Properties["Average"].DoubleValue.Value));
+                              .ToDictionary(node => node.Key, node => node.Average(row => Convert.ToDouble(row.Properties["Average"].PropertyAsObject)));
 
             logger.LogInformation($"CPU over the last {config.LookupTimeInMin} min: " +
                                   string.Join(", ", metrics.Select(m => $"{m.Key} {m.Value:0.#}%")));
