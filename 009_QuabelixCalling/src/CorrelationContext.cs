@@ -33,6 +33,9 @@ namespace Quabelix.Calling
 
     public Guid PrimaryCorrelationId { get; }
 
+    /// <summary>The scenario id a call's requests to the Teams calling platform carry: the primary correlation id.</summary>
+    public Guid MsScenarioId => PrimaryCorrelationId;
+
     public IImmutableList<string> AdditionalCorrelationIdList => additionalCorrelationIds.Select(x => x.Key).ToImmutableList();
 
     public IImmutableList<string> CorrelationIdList

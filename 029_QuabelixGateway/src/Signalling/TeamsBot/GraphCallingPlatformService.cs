@@ -119,7 +119,7 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
 			{
 				isDying = true;
 				ILogger logger = Logger;
-				LoggableValueDictionaryBuilder loggableValueDictionaryBuilder = ((ILoggerFluent)logger).Info().Message("Waiting for all call legs to become inactive");
+				ILoggingOperation loggableValueDictionaryBuilder = ((ILoggerFluent)logger).Info().Message("Waiting for all call legs to become inactive");
 				int value = callLegs.Count;
 				loggableValueDictionaryBuilder.Add("NumActiveCallLegs", value).Write();
 				if (callLegs.Count != 0)
@@ -211,7 +211,11 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
 							.Write();
 						try
 						{
-							await teamsCallTargetResolver.ResolveTeamsTargetAsync(targetProtocol, tenantId, meetingId, guid).ConfigureAwait(continueOnCapturedContext: false);
+							if (await teamsCallTargetResolver.ResolveTeamsTargetAsync(targetProtocol, tenantId, meetingId, guid).ConfigureAwait(continueOnCapturedContext: false) == null)
+							{
+								// No meeting has this VTC id.
+								return false;
+							}
 						}
 						catch (Microsoft.Graph.ServiceException exception)
 						{
@@ -332,6 +336,10 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
 							.SetCorrelationContext(correlationContext)
 							.Write();
 						throw new Calling.Exceptions.CreateCallLegException("Failed to resolve VTC short key.", ex2);
+					}
+					if (meeting == null)
+					{
+						throw new Calling.Exceptions.CreateCallLegException("Failed to resolve VTC short key.");
 					}
 					ILogger logger6 = Logger;
 					((ILoggerFluent)logger6).Info().Message("VTC short key was successfully resolved").Add("AppId", graphCallClient.AppId)

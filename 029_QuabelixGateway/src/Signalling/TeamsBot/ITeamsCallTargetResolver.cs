@@ -9,7 +9,7 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
 {
     public interface ITeamsCallTargetResolver
     {
-        (string, string) ParseTeamsTargetAddress(CallProtocol targetProtocol, string targetAddress);
+        (string tenantId, string targetId) ParseTeamsTargetAddress(CallProtocol targetProtocol, string targetAddress);
         Task<OnlineMeeting> ResolveTeamsTargetAsync(CallProtocol targetProtocol, string tenantId, string targetId, Guid msScenarioId);
     }
 }

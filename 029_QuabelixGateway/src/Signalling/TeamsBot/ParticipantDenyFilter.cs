@@ -1,8 +1,6 @@
 using System;
 using Microsoft.Graph.Communications.Calls;
-using Quabelix.Gateway.Mcu;
 using Quabelix.Logging;
-using Quabelix.Logging.Abstractions.Extensions;
 using System.Collections.Immutable;
 using Quabelix.TeamsSDK;
 using Quabelix.Calling;

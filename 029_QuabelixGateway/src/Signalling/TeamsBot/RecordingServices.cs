@@ -4,6 +4,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using Quabelix.Calling;
 using Quabelix.Logging;
+using Quabelix.TeamsSDK;
 using Quabelix.TeamsSDK.Graph.Call.Resources;
 
 namespace Quabelix.Gateway.Signalling.TeamsBot

@@ -107,7 +107,7 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
             reactor = reactorFactory.Create();
         }
 
-        public async Task<(MediaProtocol protocolType, MediaAnswer mediaAnswer)> PlaceCallAsync(ICalleeLegCallConnection<DisconnectInfo> callConnection, MediaOffer mediaOffer)
+        public async Task<(MediaProtocol Config, MediaAnswer Answer)> PlaceCallAsync(ICalleeLegCallConnection<DisconnectInfo> callConnection, MediaOffer mediaOffer)
         {
             if (mediaOffer == null)
             {
@@ -117,20 +117,18 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
             {
                 this.callConnection = callConnection;
 
-                fsm.TransitionState(LocalCallState.WaitingForPlaceCall, LocalCallState.WaitingForMediaEndpoint);
+                fsm.TryTransitionState(LocalCallState.WaitingForPlaceCall, LocalCallState.WaitingForMediaEndpoint);
 
                 InitializeCallDependencies(mediaOffer, CorrelationContext.MsScenarioId,
                     numRecvSockets: GetMaxVideoRecvSockets());
 
-                var leg = await DoCallAsync(callHandler, MediaSession, CorrelationContext.MsScenarioId, TenantId, onlineMeeting, callInfo).ConfigureAwait(false);
-                fsm.TransitionState(LocalCallState.WaitingForMediaEndpoint, LocalCallState.Connected);
-                var mediaProtocol = new MediaProtocol(MediaSession.Protocol);
-                var mediaAnswer = new MediaAnswer(MediaSession.LocalSdpOffer);
+                var leg = await DoCallAsync(callHandler, MediaSession.MediaSessionDescription, CorrelationContext.MsScenarioId, TenantId, onlineMeeting, callInfo).ConfigureAwait(false);
+                // The Teams side is an app media endpoint; the answer takes what the offer allows, receiving no more video than this leg has sockets for.
+                var mediaProtocol = MediaProtocol.PmxApp;
+                var mediaAnswer = new MediaAnswer(mediaOffer.MaxVideoSendStreams, Math.Min(GetMaxVideoRecvSockets(), mediaOffer.MaxVideoRecvStreams), mediaOffer.MaxPresentationSendStreams, mediaOffer.EnableStudioSound);
 
                 try
                 {
-                    MediaSession.SetCaptionsState(new CaptionsState(captionsEnabled: true, multiSpeakerCaptions: true));
-                    MediaSession.StartReceive();
                     if (KeepAliveInterval != TimeSpan.Zero)
                     {
                         KeepAliveTask = Task.Run(async () => await KeepAliveCallRequestAsync(leg, cancellationTokenSource.Token).ConfigureAwait(false));

@@ -12,9 +12,6 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
     using Quabelix.Threading.Tasks;
     using Quabelix.Util;
     using Participant = Quabelix.TeamsSDK.Graph.Call.Resources.Participant;
-    using GraphCallParticipantUpdatedEventArgs = Quabelix.Gateway.Signalling.TeamsBot.Call.ParticipantUpdatedEventArgs;
-    using GraphCallParticipantCollectionUpdatedEventArgs = Quabelix.Gateway.Signalling.TeamsBot.Call.ParticipantCollectionUpdatedEventArgs;
-    using GraphCallDisconnectingEventArgs = Quabelix.Gateway.Signalling.TeamsBot.Call.DisconnectingEventArgs;
     using Microsoft.Graph.Communications.Core.Serialization;
     using Quabelix.CrashReport;
     using Microsoft.Graph.Communications.Resources;
@@ -29,14 +26,8 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
         private readonly SimpleFsm<State> fsm = new SimpleFsm<State>(State.WaitingForCallOutcome);
         bool transcriptionStarted = false;
 
-        private delegate void ParticipantCollectionUpdatedDelegate(
-            IImmutableList<Participant> addedParticipants,
-            IImmutableList<Participant> removedParticipants);
-
         private readonly RecordingServices recordingService;
         private readonly ParticipantCollectionUpdatedDelegate participantCollectionUpdatedPipeline;
-
-        private delegate void ParticipantUpdatedDelegate(Participant updatedParticipant);
 
         private readonly ParticipantUpdatedDelegate participantUpdatedPipeline;
 

@@ -6,7 +6,6 @@ using Microsoft.Graph.Communications.Calls;
 using Quabelix.Calling;
 using Quabelix.Gateway.Media.Teams;
 using Quabelix.Gateway.Signalling.Core;
-using Quabelix.McuApi.Logging;
 using Quabelix.TeamsSDK.Graph;
 using Quabelix.TeamsSDK.Graph.Call;
 using Quabelix.Threading.Tasks;

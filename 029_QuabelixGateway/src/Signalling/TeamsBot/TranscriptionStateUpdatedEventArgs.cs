@@ -1,5 +1,4 @@
 using System;
-using Quabelix.McuApi.Logging;
 
 namespace Quabelix.Gateway.Signalling.TeamsBot
 {
