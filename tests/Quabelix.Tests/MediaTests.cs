@@ -24,6 +24,7 @@ namespace Quabelix.Tests
     /// participants, and the Teams media session over the Teams media stand-in. Each "MCU" end is a
     /// UDP socket on 127.0.0.1; VSRs travel in the pmx stand-in's RTCP APP form (stubs/pmx/pmx.c).
     /// </summary>
+    [Collection(StandIns.TeamsCollection)]
     public class MediaTests
     {
         private const uint McuVideoSsrc = 0x10000;

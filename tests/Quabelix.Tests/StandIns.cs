@@ -11,6 +11,9 @@ namespace Quabelix.Tests
     /// </summary>
     internal static class StandIns
     {
+        /// <summary>The test collection of the tests that change the Teams directory file or hold the Teams media platform (one a process): they run one at a time.</summary>
+        public const string TeamsCollection = "Teams stand-ins";
+
         /// <summary>The Teams directory every test starts from: users, and meetings of tenant-1.</summary>
         public static readonly JObject TeamsDirectory = JObject.Parse(@"{
   users: [

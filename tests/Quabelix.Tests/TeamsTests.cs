@@ -23,6 +23,7 @@ namespace Quabelix.Tests
     /// The Teams side of 033 (Graph client, call client, authentication) against the Teams stand-in,
     /// with sign-in through the sign-in stand-in.
     /// </summary>
+    [Collection(StandIns.TeamsCollection)]
     public class TeamsTests
     {
         private const string Tenant = "tenant-1";

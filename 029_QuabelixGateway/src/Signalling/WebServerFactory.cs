@@ -50,7 +50,7 @@ namespace Quabelix.Gateway.Signalling
                 httpsOptions.ClientCertificateValidation = clientCertificateValidator.Validate;
             }
 
-            return CreateWebServerHost(ipEndPoint, listenOptions => ListenOptionsHttpsExtensions.UseHttps(listenOptions, httpsOptions), startup);
+            return CreateWebServerHost(ipEndPoint, listenOptions => KestrelHttpsOnMono.ListenOptionsHttps.UseHttps(listenOptions, httpsOptions), startup);
         }
 
         private static HttpsConnectionAdapterOptions GetBaseHttpsOptions(X509Certificate2 serverCert)
