@@ -4,6 +4,7 @@ using Quabelix.Azure.Core;
 using Quabelix.Azure.Identity;
 using System;
 using System.Net.Http;
+using RetryOptions = Quabelix.Azure.Core.RetryOptions;
 
 namespace Quabelix.Azure.KeyVault
 {

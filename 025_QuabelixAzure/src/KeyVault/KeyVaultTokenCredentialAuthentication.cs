@@ -3,6 +3,7 @@ using Azure.Identity;
 using Quabelix.Azure.Core;
 using System;
 using System.Net.Http;
+using RetryOptions = Quabelix.Azure.Core.RetryOptions;
 
 namespace Quabelix.Azure.KeyVault
 {

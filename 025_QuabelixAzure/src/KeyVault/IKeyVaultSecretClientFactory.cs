@@ -1,0 +1,9 @@
+using Azure.Security.KeyVault.Secrets;
+
+namespace Quabelix.Azure.KeyVault
+{
+    public interface IKeyVaultSecretClientFactory
+    {
+        SecretClient GetSecretClient(KeyVaultConnectionInfo connectionInfo);
+    }
+}

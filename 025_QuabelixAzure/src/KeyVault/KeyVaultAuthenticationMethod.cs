@@ -1,0 +1,10 @@
+namespace Quabelix.Azure.KeyVault
+{
+    public enum KeyVaultAuthenticationMethod
+    {
+        Undefined,
+        TokenCredential,
+        ClientSecret,
+        ImdsManagedIdentity
+    }
+}

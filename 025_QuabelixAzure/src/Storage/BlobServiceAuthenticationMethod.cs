@@ -1,0 +1,8 @@
+namespace Quabelix.Azure.Storage
+{
+    public enum BlobServiceAuthenticationMethod
+    {
+        ConnectionString,
+        KeyVaultManagedStorageSasDefinition
+    }
+}
