@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using NLog;
-using Microsoft.Azure.CosmosDB.Table;
-using Microsoft.Azure.Storage;
+using Microsoft.Azure.Cosmos.Table;
 
 namespace Quabelix.NLog.Extensions.AzureStorage
 {
