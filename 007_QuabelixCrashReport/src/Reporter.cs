@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Quabelix.Logging;
-using Quabelix.Logging.Extensions;
 using System.IO.Abstractions;
 using Quabelix.MinidumpParser;
 using Quabelix.MinidumpParser.Models;

@@ -31,6 +31,8 @@ namespace Quabelix.CrashReporter
         private const string AzureBlobStorageServiceUriConfigKey = "AzureBlobStorageServiceUri";
         private const string AzureBlobStorageSasTokenKeyVaultSecretIdentifierConfigKey = "AzureBlobStorageSasTokenKeyVaultSecretIdentifier";
         private const string UserAssignedManagedIdentityConfigKey = "UserAssignedManagedIdentityClientId";
+        // The managed-identity token endpoint; blank means the instance metadata service's own address.
+        private const string ImdsTokenEndpointUriConfigKey = "ImdsTokenEndpointUri";
         private readonly DirectoryEventProcessor directoryProcessor;
         private readonly DirectoryWatcher directoryWatcher;
         private readonly DirectoryPoller directoryPoller;
@@ -155,6 +157,7 @@ namespace Quabelix.CrashReporter
             // non-blank malformed value makes the Uri constructor throw.
             Uri serviceUri = !string.IsNullOrWhiteSpace(azureConfig[AzureBlobStorageServiceUriConfigKey]) ? new Uri(azureConfig[AzureBlobStorageServiceUriConfigKey]) : null;
             string sasTokenKeyVaultSecretIdentifier = azureConfig[AzureBlobStorageSasTokenKeyVaultSecretIdentifierConfigKey];
+            Uri imdsTokenEndpointUri = !string.IsNullOrWhiteSpace(azureConfig[ImdsTokenEndpointUriConfigKey]) ? new Uri(azureConfig[ImdsTokenEndpointUriConfigKey]) : null;
 
             // A non-blank connection string always wins. Otherwise both a service URI and a Key
             // Vault secret identifier are required. For example, a blank connection string with a
@@ -165,7 +168,7 @@ namespace Quabelix.CrashReporter
             }
             else if (serviceUri != null && !string.IsNullOrWhiteSpace(sasTokenKeyVaultSecretIdentifier))
             {
-                return new BlobServiceClientConfig(new BlobServiceKeyVaultManagedStorageSasDefinitionAuthentication(serviceUri, sasTokenKeyVaultSecretIdentifier, new KeyVaultImdsManagedIdentityAuthentication(userAssignedManagedIdentityClientId)));
+                return new BlobServiceClientConfig(new BlobServiceKeyVaultManagedStorageSasDefinitionAuthentication(serviceUri, sasTokenKeyVaultSecretIdentifier, new KeyVaultImdsManagedIdentityAuthentication(userAssignedManagedIdentityClientId, imdsTokenEndpointUri)));
             }
 
             throw new ArgumentException("No suitable Azure Blob Service configuration found", nameof(azureConfig));

@@ -7,7 +7,6 @@ using NLog;
 using System.Collections.Specialized;
 using System.Configuration;
 using Topshelf;
-using Topshelf.NLog;
 
 namespace Quabelix.CrashReporter
 {

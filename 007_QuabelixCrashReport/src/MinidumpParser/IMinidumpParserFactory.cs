@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace Quabelix.MinidumpParser
+{
+    public interface IMinidumpParserFactory
+    {
+        IMinidumpParser Create(Stream stream);
+    }
+}
