@@ -65,7 +65,8 @@ namespace Quabelix.Stubs.AzureAdToken
 
         private StubResponse InstanceDiscovery()
         {
-            string host = server.BaseUri.Authority;
+            // Hosts without the port: the sign-in library puts the preferred one in place of the authority's host.
+            string host = server.BaseUri.Host;
             return StubResponse.Json(200, new JObject
             {
                 ["tenant_discovery_endpoint"] = new Uri(server.BaseUri, "/common/v2.0/.well-known/openid-configuration").AbsoluteUri,
@@ -74,7 +75,7 @@ namespace Quabelix.Stubs.AzureAdToken
                 {
                     ["preferred_network"] = host,
                     ["preferred_cache"] = host,
-                    ["aliases"] = new JArray(host, server.BaseUri.Host)
+                    ["aliases"] = new JArray(host)
                 })
             });
         }
