@@ -23,6 +23,7 @@ namespace Quabelix.Tests
     // Job 18: blob access authorised by a Key Vault managed storage SAS definition (025), the vault
     // reached with a client secret or a managed identity; Key Vault and the token endpoints are the
     // stand-ins, the blob service is azurite.
+    [Collection("NLog configuration")] // NLog's item factory is global: configs are not loaded side by side
     public class AzureKeyVaultTests : IDisposable
     {
         private const string Azurite = "UseDevelopmentStorage=true";

@@ -13,6 +13,7 @@ using Xunit;
 namespace Quabelix.Tests
 {
     // Jobs 16-17: the NLog targets of 004 configured from NLog XML, writing to azurite on 127.0.0.1.
+    [Collection("NLog configuration")] // NLog's item factory is global: configs are not loaded side by side
     public class AzureStorageTargetTests
     {
         private const string Azurite = "UseDevelopmentStorage=true";

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Quabelix.Tests
 {
+    [Collection("NLog configuration")] // NLog's item factory is global: configs are not loaded side by side
     public class LoggingTests
     {
         [Fact]
