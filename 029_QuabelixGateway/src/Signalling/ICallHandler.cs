@@ -2,6 +2,8 @@ namespace Quabelix.Gateway.Signalling
 {
 	using System.Threading.Tasks;
 
+	using Quabelix.Gateway.Signalling.Core;
+
 	/// <summary>
 	/// Used when invoking call operations.
 	/// </summary>

@@ -1,4 +1,5 @@
 using Quabelix.Gateway.Media.Pmx;
+using Quabelix.Gateway.Signalling.Core;
 
 namespace Quabelix.Gateway.Signalling
 {

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Quabelix.Gateway.Config;
 using Quabelix.Gateway.Core.Web;
 using Quabelix.Gateway.Media.Pmx;
@@ -19,6 +20,9 @@ using Quabelix.Threading.Tasks;
 using Quabelix.Util;
 using Quabelix.Web.Util.Authentication;
 using Quabelix.Web.Util.Logging;
+using ResolveEventArgs = Quabelix.McuApi.ResolveEventArgs;
+using CorrelationContext = Quabelix.Calling.CorrelationContext;
+using X509Chain = System.Security.Cryptography.X509Certificates.X509Chain;
 
 namespace Quabelix.Gateway.Signalling.Mcu
 {

@@ -15,6 +15,7 @@ using Quabelix.Util;
 
 using IRtpMediaEndpoint = Quabelix.Gateway.Media.Pmx.IRtpMediaEndpoint;
 using IMediaEndpoint = Quabelix.Gateway.Media.Pmx.IMediaEndpoint;
+using CorrelationContext = Quabelix.Calling.CorrelationContext;
 
 namespace Quabelix.Gateway.Signalling.Mcu
 {

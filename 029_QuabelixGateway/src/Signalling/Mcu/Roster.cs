@@ -1,4 +1,4 @@
-using Quabelix.Gateway.Signalling.Mcu.Protocol;
+using Quabelix.McuApi.Protocol;
 
 namespace Quabelix.Gateway.Signalling.Mcu
 {

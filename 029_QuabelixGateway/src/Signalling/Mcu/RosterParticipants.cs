@@ -1,4 +1,4 @@
-using Quabelix.Gateway.Signalling.Mcu.Protocol;
+using Quabelix.McuApi.Protocol;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
