@@ -83,6 +83,8 @@ namespace Quabelix.Security.Cryptography.X509Certificates {
         // validOnly is false, so expired or otherwise invalid certificates match too. No match
         // gives an empty collection rather than an exception.
         var matchingCerts = result.Find(findType, findValue, false);
+        // Mono's Find hands back the store collection's own objects, disposed below; copy them.
+        matchingCerts = new X509Certificate2Collection(matchingCerts.Cast<X509Certificate2>().Select(c => new X509Certificate2(c)).ToArray());
 
         if (filterPredicate != null) {
           // filter the result set - keep matching certs, dispose everything else
