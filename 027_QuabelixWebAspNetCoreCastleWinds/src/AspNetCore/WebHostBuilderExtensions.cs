@@ -5,6 +5,7 @@
 using System;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Quabelix.Web.AspNetCore
@@ -21,6 +22,15 @@ namespace Quabelix.Web.AspNetCore
             return webHostBuilder
                 .UseSetting(WebHostDefaults.ApplicationKey, startup.GetType().Assembly.GetName().Name)
                 .ConfigureServices(services => services.AddSingleton<Microsoft.AspNetCore.Hosting.IStartup>(new StartupAdapter(startup)));
+        }
+
+        /// <summary>
+        /// ASP.NET Core 2.2's ConfigureKestrel, which the 2.3 packages (the 2.1 line, whose HTTPS
+        /// runs under Mono) do not have: configures the Kestrel options of the host.
+        /// </summary>
+        public static IWebHostBuilder ConfigureKestrel(this IWebHostBuilder webHostBuilder, Action<KestrelServerOptions> options)
+        {
+            return webHostBuilder.ConfigureServices(services => services.Configure(options));
         }
 
         private sealed class StartupAdapter : Microsoft.AspNetCore.Hosting.IStartup
