@@ -14,7 +14,7 @@ namespace Quabelix.Tests
         /// <summary>The Teams directory every test starts from: users, and meetings of tenant-1.</summary>
         public static readonly JObject TeamsDirectory = JObject.Parse(@"{
   users: [
-    { id: 'u-ada', mail: 'ada@contoso.test', displayName: 'Ada Lovelace' },
+    { id: 'u-ada', mail: 'ada@contoso.test', displayName: 'Ada Lovelace', photo: 'ada.jpg' },
     { id: 'u-alan', mail: 'alan@contoso.test', displayName: 'Alan Turing' }
   ],
   meetings: [
