@@ -2,7 +2,7 @@ namespace Quabelix.Logging.NLog.CastleWindsor
 {
     using Quabelix.Logging.CastleWindsor;
 
-    public class LoggerFactory : AbstractLoggerFactory
+    public class LoggerFactory : AbstractLoggerFactory, ILoggerFactory
     {
         public override ILogger Create(string name)
         {

@@ -5,6 +5,7 @@ using System.Web.Http.Dependencies;
 using Castle.MicroKernel;
 using Castle.MicroKernel.Lifestyle;
 using Castle.Windsor;
+using IDependencyResolver = System.Web.Http.Dependencies.IDependencyResolver;
 
 namespace Quabelix.CastleWindsor.WebApi
 {

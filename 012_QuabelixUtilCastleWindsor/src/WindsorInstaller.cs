@@ -1,3 +1,5 @@
+using Quabelix.IO;
+using Quabelix.Threading.Tasks;
 using Castle.Facilities.TypedFactory;
 using Castle.MicroKernel.Registration;
 using Castle.MicroKernel.SubSystems.Configuration;
