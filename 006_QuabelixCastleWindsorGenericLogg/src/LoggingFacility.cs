@@ -1,9 +1,10 @@
 /*
  * A container facility that, when initialised, builds one logger factory from a chosen type and
- * registers it as an instance, or registers a factory instance that was handed in. It also registers a logger named "Default" and adds the resolver
+ * registers it as an instance. It also registers a logger named "Default" and adds the resolver
  * that gives each component its own logger. LogUsing must be called before Init runs, because Init
  * reads the chosen type; without it nothing is registered. The two-argument variant also registers
- * the same factory under a caller-chosen interface.
+ * the same factory under a caller-chosen interface. A factory instance handed to LogUsing is
+ * registered as it is.
  */
 using System;
 using System.Reflection;
@@ -83,10 +84,7 @@ namespace Quabelix.CastleWindsor.GenericLogging
 
         protected override void Init()
         {
-            if (LoggerFactory == null)
-            {
-                CreateLoggerFactory();
-            }
+            LoggerFactory = LoggerFactory ?? CreateLoggerFactory();
 
             // No factory type or instance was chosen, so nothing is registered.
             if (LoggerFactory == null)
@@ -109,11 +107,11 @@ namespace Quabelix.CastleWindsor.GenericLogging
             Kernel.Resolver.AddSubResolver(new LoggerResolver<TLogger>(LoggerFactory));
         }
 
-        private void CreateLoggerFactory()
+        private ILoggerFactory<TLogger> CreateLoggerFactory()
         {
             if (LoggerFactoryImplType == null)
             {
-                return;
+                return null;
             }
 
             // Checked first, so a type without a public parameterless constructor gets a clear
@@ -133,7 +131,7 @@ namespace Quabelix.CastleWindsor.GenericLogging
             {
                 // A type from the non-generic LogUsing that lacks ILoggerFactory<TLogger> fails
                 // this cast, and the failure is wrapped below.
-                LoggerFactory = (ILoggerFactory<TLogger>)Activator.CreateInstance(LoggerFactoryImplType);
+                return (ILoggerFactory<TLogger>)Activator.CreateInstance(LoggerFactoryImplType);
             }
             catch (Exception ex)
             {
