@@ -247,7 +247,7 @@ namespace Quabelix.Tests
 
         /// <summary>
         /// TeamsGatewayV3.exe from its build folder, started as the README does:
-        /// <c>MONO_IOMAP=all script -qfec "mono TeamsGatewayV3.exe" /dev/null</c>, stopped by Ctrl+C on
+        /// <c>MONO_IOMAP=all TERM=xterm script -qfec "mono TeamsGatewayV3.exe" /dev/null</c>, stopped by Ctrl+C on
         /// that terminal. Disposing kills what is still running.
         /// </summary>
         private sealed class GatewayProgram : IDisposable
@@ -289,6 +289,7 @@ namespace Quabelix.Tests
                     },
                 };
                 script.StartInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+                script.StartInfo.EnvironmentVariables["TERM"] = "xterm"; // Mono's console handles Ctrl+C only on a terminal type it knows (not "dumb")
                 script.OutputDataReceived += OnLine;
                 script.ErrorDataReceived += OnLine;
                 script.Start();
