@@ -247,7 +247,7 @@ namespace Quabelix.Tests
 
         /// <summary>
         /// TeamsGatewayV3.exe from its build folder, started as the README does:
-        /// <c>MONO_IOMAP=all TERM=xterm script -qfec "mono TeamsGatewayV3.exe" /dev/null</c>, stopped by Ctrl+C on
+        /// <c>MONO_IOMAP=all TERM=xterm script -qfec "exec mono TeamsGatewayV3.exe" /dev/null</c>, stopped by Ctrl+C on
         /// that terminal. Disposing kills what is still running.
         /// </summary>
         private sealed class GatewayProgram : IDisposable
@@ -279,7 +279,7 @@ namespace Quabelix.Tests
 
                 script = new Process
                 {
-                    StartInfo = new ProcessStartInfo("script", "-qfec \"mono TeamsGatewayV3.exe\" /dev/null")
+                    StartInfo = new ProcessStartInfo("script", "-qfec \"exec mono TeamsGatewayV3.exe\" /dev/null")
                     {
                         WorkingDirectory = Folder,
                         UseShellExecute = false,
