@@ -5,10 +5,8 @@
 //   PUT /{node}/health/status      {"status": "..."} (a name or its number) sets the node status
 using System;
 using System.Collections.Concurrent;
-using System.IO;
-using System.Net;
-using System.Text;
 using Newtonsoft.Json.Linq;
+using Quabelix.Stubs.LoopbackHttp;
 
 namespace Stubs.GatewayHealth
 {
@@ -21,14 +19,12 @@ namespace Stubs.GatewayHealth
     public sealed class GatewayHealthNodes : IDisposable
     {
         private static readonly string[] statuses = { "Active", "WaitingForTermination", "Terminating" };
-        private readonly HttpListener listener = new HttpListener();
+        private readonly LoopbackHttpServer server;
 
         public GatewayHealthNodes(int port)
         {
-            UrlFormat = $"http://127.0.0.1:{port}/{{0}}/health";
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            listener.BeginGetContext(OnRequest, null);
+            server = new LoopbackHttpServer(OnRequest, port);
+            UrlFormat = server.BaseUri + "{0}/health";
         }
 
         // What the function's ConnectorAPIUrl is set to.
@@ -37,50 +33,29 @@ namespace Stubs.GatewayHealth
         // The nodes by host name; a name not here is not answered (404).
         public ConcurrentDictionary<string, GatewayNode> Nodes { get; } = new ConcurrentDictionary<string, GatewayNode>(StringComparer.OrdinalIgnoreCase);
 
-        public void Dispose() => listener.Close();
+        public void Dispose() => server.Dispose();
 
-        private void OnRequest(IAsyncResult result)
+        private StubResponse OnRequest(StubRequest request)
         {
-            HttpListenerContext context;
-            try
-            {
-                context = listener.EndGetContext(result);
-                listener.BeginGetContext(OnRequest, null);
-            }
-            catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
-            {
-                return;
-            }
-
-            var request = context.Request;
-            Console.WriteLine($"{request.HttpMethod} {request.Url.AbsolutePath}");
-            string[] path = request.Url.AbsolutePath.Trim('/').Split('/');
-            int status = 404;
-            string answer = "";
+            Console.WriteLine($"{request.Method} {request.Path}");
+            string[] path = request.Path.Trim('/').Split('/');
             if (path.Length == 3 && path[1] == "health" && Nodes.TryGetValue(path[0], out var node))
             {
-                if (request.HttpMethod == "GET" && path[2] == "properties")
+                if (request.Method == "GET" && path[2] == "properties")
                 {
-                    status = 200;
-                    answer = new JObject { ["node_status"] = node.NodeStatus, ["number_of_calls"] = node.NumberOfCalls }.ToString();
+                    return StubResponse.Json(200, new JObject { ["node_status"] = node.NodeStatus, ["number_of_calls"] = node.NumberOfCalls });
                 }
-                else if (request.HttpMethod == "PUT" && path[2] == "status")
+
+                if (request.Method == "PUT" && path[2] == "status")
                 {
-                    using (var reader = new StreamReader(request.InputStream))
-                    {
-                        var value = JObject.Parse(reader.ReadToEnd()).GetValue("status", StringComparison.OrdinalIgnoreCase);
-                        string newStatus = value?.Type == JTokenType.Integer ? statuses[(int)value] : Array.Find(statuses, s => s.Equals((string)value, StringComparison.OrdinalIgnoreCase));
-                        status = newStatus == null ? 400 : 200;
-                        node.NodeStatus = newStatus ?? node.NodeStatus;
-                    }
+                    var value = JObject.Parse(request.BodyText).GetValue("status", StringComparison.OrdinalIgnoreCase);
+                    string newStatus = value?.Type == JTokenType.Integer ? statuses[(int)value] : Array.Find(statuses, s => s.Equals((string)value, StringComparison.OrdinalIgnoreCase));
+                    node.NodeStatus = newStatus ?? node.NodeStatus;
+                    return StubResponse.Text(newStatus == null ? 400 : 200, "");
                 }
             }
 
-            var body = Encoding.UTF8.GetBytes(answer);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            return StubResponse.Text(404, "");
         }
 
         public static void Main(string[] args)

@@ -3,80 +3,59 @@
 // GET /msi/token?resource=..&api-version=2017-09-01[&clientid=..] with the header "Secret" = the
 // secret it was started with answers a new random bearer token for that resource, valid for an hour.
 using System;
-using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using Newtonsoft.Json.Linq;
+using Quabelix.Stubs.LoopbackHttp;
 
 namespace Stubs.ManagedIdentity
 {
     public sealed class ManagedIdentityEndpoint : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly LoopbackHttpServer server;
         private readonly string secret;
 
         public ManagedIdentityEndpoint(int port, string secret)
         {
             this.secret = secret;
-            Endpoint = $"http://127.0.0.1:{port}/msi/token";
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/msi/");
-            listener.Start();
-            listener.BeginGetContext(OnRequest, null);
+            server = new LoopbackHttpServer(OnRequest, port);
+            Endpoint = server.BaseUri + "msi/token";
         }
 
         // What MSI_ENDPOINT is set to.
         public string Endpoint { get; }
 
-        public void Dispose() => listener.Close();
+        public void Dispose() => server.Dispose();
 
-        private void OnRequest(IAsyncResult result)
+        private StubResponse OnRequest(StubRequest request)
         {
-            HttpListenerContext context;
-            try
+            if (!request.Path.StartsWith("/msi/", StringComparison.Ordinal))
             {
-                context = listener.EndGetContext(result);
-                listener.BeginGetContext(OnRequest, null);
-            }
-            catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
-            {
-                return;
+                return StubResponse.Text(404, "");
             }
 
-            var query = context.Request.QueryString;
-            int status = 200;
-            JObject answer;
-            if (context.Request.Headers["Secret"] != secret)
+            if (request.Header("Secret") != secret)
             {
-                status = 401;
-                answer = new JObject { ["error"] = "wrong or missing Secret header" };
-            }
-            else if (string.IsNullOrEmpty(query["resource"]) || query["api-version"] != "2017-09-01")
-            {
-                status = 400;
-                answer = new JObject { ["error"] = "resource and api-version=2017-09-01 are required" };
-            }
-            else
-            {
-                var bytes = new byte[32];
-                using (var random = RandomNumberGenerator.Create())
-                {
-                    random.GetBytes(bytes);
-                }
-
-                answer = new JObject
-                {
-                    ["access_token"] = Convert.ToBase64String(bytes),
-                    ["expires_on"] = DateTimeOffset.UtcNow.AddHours(1).ToString("MM/dd/yyyy hh:mm:ss tt zzz", System.Globalization.CultureInfo.InvariantCulture),
-                    ["resource"] = query["resource"],
-                    ["token_type"] = "Bearer",
-                };
+                return StubResponse.Json(401, new JObject { ["error"] = "wrong or missing Secret header" });
             }
 
-            var body = Encoding.UTF8.GetBytes(answer.ToString());
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            if (string.IsNullOrEmpty(request.QueryValue("resource")) || request.QueryValue("api-version") != "2017-09-01")
+            {
+                return StubResponse.Json(400, new JObject { ["error"] = "resource and api-version=2017-09-01 are required" });
+            }
+
+            var bytes = new byte[32];
+            using (var random = RandomNumberGenerator.Create())
+            {
+                random.GetBytes(bytes);
+            }
+
+            return StubResponse.Json(200, new JObject
+            {
+                ["access_token"] = Convert.ToBase64String(bytes),
+                ["expires_on"] = DateTimeOffset.UtcNow.AddHours(1).ToString("MM/dd/yyyy hh:mm:ss tt zzz", System.Globalization.CultureInfo.InvariantCulture),
+                ["resource"] = request.QueryValue("resource"),
+                ["token_type"] = "Bearer",
+            });
         }
 
         public static void Main(string[] args)

@@ -11,9 +11,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
 using Newtonsoft.Json.Linq;
+using Quabelix.Stubs.LoopbackHttp;
 
 namespace Stubs.ResourceManager
 {
@@ -25,7 +24,7 @@ namespace Stubs.ResourceManager
 
     public sealed class ResourceManager : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly LoopbackHttpServer server;
         private readonly string scaleSetId;
         private readonly string location;
 
@@ -34,10 +33,8 @@ namespace Stubs.ResourceManager
             this.scaleSetId = scaleSetId.TrimEnd('/');
             this.location = location;
             Vms = vms.ToList();
-            Endpoint = $"http://127.0.0.1:{port}/";
-            listener.Prefixes.Add(Endpoint);
-            listener.Start();
-            listener.BeginGetContext(OnRequest, null);
+            server = new LoopbackHttpServer(OnRequest, port);
+            Endpoint = server.BaseUri.ToString();
         }
 
         // What the function's AzureResourceManagerEndpoint is set to.
@@ -45,25 +42,13 @@ namespace Stubs.ResourceManager
 
         public List<ScaleSetVm> Vms { get; }
 
-        public void Dispose() => listener.Close();
+        public void Dispose() => server.Dispose();
 
         private string Name => scaleSetId.Substring(scaleSetId.LastIndexOf('/') + 1);
 
-        private void OnRequest(IAsyncResult result)
+        private StubResponse OnRequest(StubRequest request)
         {
-            HttpListenerContext context;
-            try
-            {
-                context = listener.EndGetContext(result);
-                listener.BeginGetContext(OnRequest, null);
-            }
-            catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
-            {
-                return;
-            }
-
-            var request = context.Request;
-            Console.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery}");
+            Console.WriteLine($"{request.Method} {request.Path}");
             int status;
             JObject answer;
             lock (Vms)
@@ -71,29 +56,25 @@ namespace Stubs.ResourceManager
                 (status, answer) = Answer(request);
             }
 
-            var body = Encoding.UTF8.GetBytes(answer?.ToString() ?? "");
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            return answer == null ? StubResponse.Text(status, "") : StubResponse.Json(status, answer);
         }
 
-        private (int, JObject) Answer(HttpListenerRequest request)
+        private (int, JObject) Answer(StubRequest request)
         {
-            var authorization = request.Headers["Authorization"] ?? "";
+            var authorization = request.Header("Authorization") ?? "";
             if (!authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) || authorization.Length <= "Bearer ".Length)
             {
                 return (401, Error("AuthenticationFailed", "Authentication failed. The 'Authorization' header is missing."));
             }
 
-            string path = Uri.UnescapeDataString(request.Url.AbsolutePath).TrimEnd('/');
+            string path = request.Path.TrimEnd('/');
             if (!path.StartsWith(scaleSetId, StringComparison.OrdinalIgnoreCase))
             {
                 return (404, Error("ResourceNotFound", $"The resource '{path}' was not found."));
             }
 
             string[] rest = path.Substring(scaleSetId.Length).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            bool get = request.HttpMethod == "GET";
+            bool get = request.Method == "GET";
             if (rest.Length == 0 && get)
             {
                 return (200, ScaleSet());
@@ -101,12 +82,12 @@ namespace Stubs.ResourceManager
 
             if (rest.Length == 0 || !rest[0].Equals("virtualMachines", StringComparison.OrdinalIgnoreCase))
             {
-                return (404, Error("NotFound", $"No route for {request.HttpMethod} {path}."));
+                return (404, Error("NotFound", $"No route for {request.Method} {path}."));
             }
 
             if (rest.Length == 1 && get)
             {
-                bool expand = (request.QueryString["$expand"] ?? "").Equals("instanceView", StringComparison.OrdinalIgnoreCase);
+                bool expand = (request.QueryValue("$expand") ?? "").Equals("instanceView", StringComparison.OrdinalIgnoreCase);
                 return (200, new JObject { ["value"] = new JArray(Vms.Select((vm, i) => Vm(i, expand))) });
             }
 
@@ -126,7 +107,7 @@ namespace Stubs.ResourceManager
                 return (200, InstanceView(Vms[id]));
             }
 
-            if (request.HttpMethod == "POST" && rest.Length == 3)
+            if (request.Method == "POST" && rest.Length == 3)
             {
                 switch (action)
                 {
@@ -136,7 +117,7 @@ namespace Stubs.ResourceManager
                 }
             }
 
-            return (404, Error("NotFound", $"No route for {request.HttpMethod} {path}."));
+            return (404, Error("NotFound", $"No route for {request.Method} {path}."));
         }
 
         private JObject ScaleSet()
