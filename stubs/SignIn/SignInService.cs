@@ -5,147 +5,50 @@
 // "tid" and the client as "appid"; they are signed with the server certificate's key.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Quabelix.Stubs.LoopbackHttp;
 
 namespace SignInStandIn
 {
     public sealed class SignInService : IDisposable
     {
-        private readonly TcpListener listener;
+        private readonly int port;
         private readonly X509Certificate2 certificate;
         private readonly string issuer;
         private readonly string keyId;
-        private volatile bool stopped;
+        private LoopbackHttpServer server;
 
         public SignInService(int port, string issuer, X509Certificate2 certificate)
         {
+            this.port = port;
             this.certificate = certificate;
             this.issuer = issuer;
             keyId = certificate.Thumbprint;
-            listener = new TcpListener(IPAddress.Loopback, port);
         }
 
         public string BaseUrl { get; private set; }
 
         public void Start()
         {
-            listener.Start();
-            BaseUrl = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            Task.Run(AcceptLoopAsync);
+            server = new LoopbackHttpServer(Handle, port, certificate);
+            BaseUrl = server.BaseUri.ToString().TrimEnd('/');
         }
 
-        public void Dispose()
+        public void Dispose() => server?.Dispose();
+
+        private StubResponse Handle(StubRequest request)
         {
-            stopped = true;
-            listener.Stop();
+            var (status, json) = Answer(request.Method, request.Path.TrimEnd('/'), request.BodyText);
+            return StubResponse.Json((int)status, json);
         }
 
-        private async Task AcceptLoopAsync()
+        private (HttpStatusCode, JObject) Answer(string method, string path, string body)
         {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
-                }
-                catch (Exception) when (stopped)
-                {
-                    return;
-                }
-
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            using (var ssl = new SslStream(client.GetStream()))
-            {
-                try
-                {
-                    ssl.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
-                    var (method, target, body) = ReadRequest(ssl);
-                    var (status, json) = Handle(method, target, body);
-                    byte[] content = Encoding.UTF8.GetBytes(json.ToString(Formatting.None));
-                    byte[] head = Encoding.ASCII.GetBytes(
-                        "HTTP/1.1 " + (int)status + " " + status + "\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: " +
-                        content.Length + "\r\nConnection: close\r\n\r\n");
-                    ssl.Write(head, 0, head.Length);
-                    ssl.Write(content, 0, content.Length);
-                    ssl.Flush();
-                }
-                catch (IOException)
-                {
-                }
-                catch (AuthenticationException)
-                {
-                }
-            }
-        }
-
-        private static (string method, string target, string body) ReadRequest(Stream stream)
-        {
-            string requestLine = ReadLine(stream);
-            int length = 0;
-            for (string line = ReadLine(stream); line.Length > 0; line = ReadLine(stream))
-            {
-                int colon = line.IndexOf(':');
-                if (colon > 0 && line.Substring(0, colon).Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
-                {
-                    length = int.Parse(line.Substring(colon + 1).Trim());
-                }
-            }
-
-            var body = new byte[length];
-            for (int read = 0; read < length;)
-            {
-                int n = stream.Read(body, read, length - read);
-                if (n == 0)
-                {
-                    throw new IOException("Connection closed inside the request body");
-                }
-
-                read += n;
-            }
-
-            string[] parts = requestLine.Split(' ');
-            return (parts[0], parts.Length > 1 ? parts[1] : "/", Encoding.UTF8.GetString(body));
-        }
-
-        private static string ReadLine(Stream stream)
-        {
-            var line = new StringBuilder();
-            for (int b = stream.ReadByte(); b != '\n'; b = stream.ReadByte())
-            {
-                if (b < 0)
-                {
-                    throw new IOException("Connection closed inside the request head");
-                }
-
-                if (b != '\r')
-                {
-                    line.Append((char)b);
-                }
-            }
-
-            return line.ToString();
-        }
-
-        private (HttpStatusCode, JObject) Handle(string method, string target, string body)
-        {
-            string path = target.Split('?')[0].TrimEnd('/');
             string[] segments = path.Trim('/').Split('/');
 
             if (method == "GET" && path.Equals("/v1/.well-known/OpenIdConfiguration", StringComparison.OrdinalIgnoreCase))
@@ -177,7 +80,7 @@ namespace SignInStandIn
 
             if (method == "POST" && segments.Length == 3 && segments[1] == "oauth2" && segments[2] == "token")
             {
-                return IssueToken(segments[0], ParseForm(body));
+                return IssueToken(segments[0], StubRequest.ParseForm(body));
             }
 
             return (HttpStatusCode.NotFound, Error("not_found", "No such endpoint: " + method + " " + path));
@@ -238,22 +141,6 @@ namespace SignInStandIn
             byte[] signature = certificate.GetRSAPrivateKey().SignData(
                 Encoding.ASCII.GetBytes(signed), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             return signed + "." + Base64Url(signature);
-        }
-
-        private static IDictionary<string, string> ParseForm(string body)
-        {
-            var form = new Dictionary<string, string>();
-            foreach (string pair in body.Split('&'))
-            {
-                int eq = pair.IndexOf('=');
-                if (eq > 0)
-                {
-                    form[Uri.UnescapeDataString(pair.Substring(0, eq).Replace('+', ' '))] =
-                        Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' '));
-                }
-            }
-
-            return form;
         }
 
         private static JObject Error(string error, string description) =>
