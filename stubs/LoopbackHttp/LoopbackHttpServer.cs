@@ -1,6 +1,6 @@
 // Stand-in support (stubs/): a minimal HTTP/1.1 server bound to 127.0.0.1, plain or over TLS, that
-// hands each request to the stand-in's handler. Requests carry a Content-Length body (no chunking);
-// connections are kept alive until the client closes them.
+// hands each request to the stand-in's handler. Requests carry a Content-Length body (no chunking),
+// "Expect: 100-continue" is answered; connections are kept alive until the client closes them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -86,6 +86,7 @@ namespace Quabelix.Stubs.LoopbackHttp
                         }
 
                         await WriteResponseAsync(stream, response).ConfigureAwait(false);
+                        response.Sent?.Invoke();
                         if (string.Equals(request.Header("Connection"), "close", StringComparison.OrdinalIgnoreCase))
                         {
                             return;
@@ -122,6 +123,12 @@ namespace Quabelix.Stubs.LoopbackHttp
             {
                 int colon = lines[i].IndexOf(':');
                 headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
+            }
+
+            if (headers.TryGetValue("Expect", out string expect) && expect.Equals("100-continue", StringComparison.OrdinalIgnoreCase))
+            {
+                byte[] interim = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
+                await stream.WriteAsync(interim, 0, interim.Length).ConfigureAwait(false);
             }
 
             var body = new byte[headers.TryGetValue("Content-Length", out string length) ? int.Parse(length) : 0];

@@ -1,5 +1,6 @@
-// Stand-in support (stubs/): a self-signed certificate for 127.0.0.1, made with the openssl command
-// (Mono has no CertificateRequest), for the HTTPS stand-ins.
+// Stand-in support (stubs/): a self-signed certificate for 127.0.0.1 (server and client use), made with
+// the openssl command (Mono has no CertificateRequest), for the HTTPS stand-ins; the PKCS#12 uses the
+// SHA1/3DES algorithms Mono can read.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -9,20 +10,30 @@ namespace Quabelix.Stubs.LoopbackHttp
 {
     public static class SelfSignedCertificate
     {
+        /// <summary>Makes the certificate in a folder of its own, which it then deletes.</summary>
         public static X509Certificate2 Create()
         {
             string dir = Path.Combine(Path.GetTempPath(), "stub-cert-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
             try
             {
-                OpenSsl(dir, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1");
-                OpenSsl(dir, "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:stub -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
-                return new X509Certificate2(File.ReadAllBytes(Path.Combine(dir, "cert.pfx")), "stub", X509KeyStorageFlags.Exportable);
+                return Create(dir);
             }
             finally
             {
                 Directory.Delete(dir, true);
             }
+        }
+
+        /// <summary>
+        /// Writes cert.pem, key.pem and cert.pfx into <paramref name="directory"/> (for curl and for
+        /// a trust store) and loads the PFX.
+        /// </summary>
+        public static X509Certificate2 Create(string directory)
+        {
+            Directory.CreateDirectory(directory);
+            OpenSsl(directory, "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 30 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -addext extendedKeyUsage=serverAuth,clientAuth");
+            OpenSsl(directory, "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:stub -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            return new X509Certificate2(File.ReadAllBytes(Path.Combine(directory, "cert.pfx")), "stub", X509KeyStorageFlags.Exportable);
         }
 
         private static void OpenSsl(string dir, string arguments)

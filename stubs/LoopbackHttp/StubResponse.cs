@@ -1,4 +1,5 @@
 // Stand-in support (stubs/): the answer a stand-in's handler gives to one request.
+using System;
 using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json.Linq;
@@ -21,6 +22,9 @@ namespace Quabelix.Stubs.LoopbackHttp
         public byte[] Body { get; }
 
         public IDictionary<string, string> Headers { get; } = new Dictionary<string, string>();
+
+        /// <summary>Run once the response is written: what the stand-in does after it has answered.</summary>
+        public Action Sent { get; set; }
 
         public static StubResponse Json(int status, JToken json) => new StubResponse(status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(json.ToString(Newtonsoft.Json.Formatting.None)));
 

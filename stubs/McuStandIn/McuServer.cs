@@ -7,15 +7,12 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Quabelix.Stubs.LoopbackHttp;
 
 namespace McuStandIn
 {
@@ -82,7 +79,7 @@ namespace McuStandIn
         private readonly List<Participant> participants = new List<Participant>();
         private readonly List<ReceivedRequest> requests = new List<ReceivedRequest>();
         private readonly Dictionary<string, uint> nextTag = new Dictionary<string, uint>();
-        private readonly TcpListener listener;
+        private readonly LoopbackHttpServer server;
         private readonly int tokenExpires;
         private int eventSequence;
 
@@ -90,14 +87,11 @@ namespace McuStandIn
         {
             Certificate = certificate;
             this.tokenExpires = tokenExpires;
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Task.Run(AcceptLoopAsync);
+            server = new LoopbackHttpServer(Handle, port, certificate);
         }
 
         public X509Certificate2 Certificate { get; }
-        public int Port { get; }
+        public int Port => server.Port;
 
         /// <summary>
         /// What the gateway puts in front of /api/client/v2/...
@@ -200,66 +194,17 @@ namespace McuStandIn
             }
         }
 
-        public void Dispose() => listener.Stop();
+        public void Dispose() => server.Dispose();
 
-        private async Task AcceptLoopAsync()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
-                }
-                catch (Exception) when (!listener.Server.IsBound)
-                {
-                    return;
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
-
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            using (var ssl = new SslStream(client.GetStream(), false))
-            {
-                try
-                {
-                    ssl.AuthenticateAsServer(Certificate, false, SslProtocols.Tls12, false);
-                    HttpMessage? request;
-                    while ((request = HttpMessage.ReadRequest(ssl)) != null)
-                    {
-                        ReceivedRequest received = Handle(request);
-                        HttpMessage.WriteResponse(ssl, received.Status, received.Response);
-                        RequestAnswered?.Invoke(received);
-                        if (request.Headers.TryGetValue("Connection", out string connection) && connection.Equals("close", StringComparison.OrdinalIgnoreCase))
-                        {
-                            return;
-                        }
-                    }
-                }
-                catch (Exception e) when (e is System.IO.IOException || e is AuthenticationException || e is ObjectDisposedException)
-                {
-                    // The peer went away.
-                }
-            }
-        }
-
-        private ReceivedRequest Handle(HttpMessage message)
+        private StubResponse Handle(StubRequest message)
         {
             var received = new ReceivedRequest
             {
-                Token = message.Headers.TryGetValue("token", out string token) ? token : null,
-                Body = message.Body.Length > 0 ? JToken.Parse(message.Body) : null,
+                Token = message.Header("token"),
+                Body = message.Body.Length > 0 ? JToken.Parse(message.BodyText) : null,
             };
 
-            string path = message.Target.Split('?')[0];
+            string path = message.Path;
             string[] segments = path.StartsWith(ConferencesPrefix, StringComparison.Ordinal)
                 ? path.Substring(ConferencesPrefix.Length).Split('/')
                 : new string[0];
@@ -270,7 +215,7 @@ namespace McuStandIn
             {
                 if (message.Method == "POST" && segments.Length == 2)
                 {
-                    received.ConferenceAlias = Uri.UnescapeDataString(segments[0]);
+                    received.ConferenceAlias = segments[0];
                     received.Resource = segments[1];
                     Participant? participant = participants.FirstOrDefault(p =>
                         p.ConferenceAlias == received.ConferenceAlias && p.Token != null && p.Token == received.Token);
@@ -279,7 +224,7 @@ namespace McuStandIn
                 }
                 else if (message.Method == "POST" && segments.Length == 6 && segments[1] == "participants" && segments[3] == "calls" && segments[2] == segments[4])
                 {
-                    received.ConferenceAlias = Uri.UnescapeDataString(segments[0]);
+                    received.ConferenceAlias = segments[0];
                     received.ParticipantUuid = segments[2];
                     received.Resource = segments[5];
                     Participant? participant = participants.FirstOrDefault(p =>
@@ -304,7 +249,7 @@ namespace McuStandIn
                 Monitor.PulseAll(sync);
             }
 
-            return received;
+            return new StubResponse(received.Status, "application/json", Encoding.UTF8.GetBytes(received.Response)) { Sent = () => RequestAnswered?.Invoke(received) };
         }
 
         private (int, JToken?) HandleConference(ReceivedRequest request, Participant participant)

@@ -34,6 +34,7 @@ using Quabelix.Gateway.Signalling.Mcu.AvatarPolicy;
 using Quabelix.Logging.CastleWindsor;
 using Quabelix.PmxSharp;
 using Quabelix.Security.Cryptography.X509Certificates;
+using Quabelix.Stubs.LoopbackHttp;
 using Quabelix.TeamsSDK;
 using Quabelix.TeamsSDK.Graph;
 using Quabelix.Threading.Tasks;

@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using McuStandIn;
 using Newtonsoft.Json.Linq;
+using Quabelix.Stubs.LoopbackHttp;
 using Xunit;
 
 namespace Quabelix.Tests

@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using Quabelix.Logging;
 using Quabelix.McuApi;
 using Quabelix.McuApi.Protocol;
+using Quabelix.Stubs.LoopbackHttp;
 using Quabelix.Threading.Tasks;
 using Xunit;
 
