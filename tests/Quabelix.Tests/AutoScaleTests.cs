@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Azure.Cosmos.Table;
 using Microsoft.Azure.WebJobs;
@@ -90,10 +88,10 @@ namespace Quabelix.Tests
             var spec = Split(vms).Select(vm => vm.Split(':')).ToList();
             var names = spec.Select((_, i) => $"gw{i:000000}").ToList();
             string prefix = Prefix();
-            using (var identity = new ManagedIdentityEndpoint(FreePort(), "msi-secret"))
-            using (var arm = new ResourceManager(FreePort(), ScaleSetId, "westeurope",
+            using (var identity = new ManagedIdentityEndpoint(0, "msi-secret"))
+            using (var arm = new ResourceManager(0, ScaleSetId, "westeurope",
                        spec.Select((vm, i) => new ScaleSetVm { ComputerName = names[i], PowerState = vm[0] == "r" ? "running" : "deallocated" })))
-            using (var nodes = new GatewayHealthNodes(FreePort()))
+            using (var nodes = new GatewayHealthNodes(0))
             {
                 for (int i = 0; i < spec.Count; i++)
                 {
@@ -164,15 +162,6 @@ namespace Quabelix.Tests
         private static string Day(DateTime time) => time.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
         private static List<string> Split(string text) => text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         private sealed class ListLogger : Microsoft.Extensions.Logging.ILogger
         {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Castle.Facilities.TypedFactory;
@@ -153,7 +152,7 @@ namespace Quabelix.Tests
                 {
                     // The calling platform signs its notifications with tokens for the bot's app id.
                     var platform = new DefaultAuthenticationProviderFactory(NullLoggerFactory.Instance)
-                        .Create(new AppAuthenticationConfig(Guid.NewGuid(), Secret("platform-secret"), AppId.ToString()));
+                        .Create(new AppAuthenticationConfig(Guid.NewGuid(), Quabelix.Util.SecureStringUtil.DangerousSecureStringFromString("platform-secret"), AppId.ToString()));
                     await platform.AuthenticateOutboundRequestAsync(notification, "tenant-1");
                 }
 
@@ -161,18 +160,6 @@ namespace Quabelix.Tests
 
                 Assert.Equal(expected, response.StatusCode);
             }
-        }
-
-        private static SecureString Secret(string text)
-        {
-            var secret = new SecureString();
-            foreach (char c in text)
-            {
-                secret.AppendChar(c);
-            }
-
-            secret.MakeReadOnly();
-            return secret;
         }
 
         /// <summary>
@@ -204,7 +191,7 @@ namespace Quabelix.Tests
                     Component.For<IGatewayCallControl>().Instance(new CallControl()),
                     Component.For<GraphCallingPlatformServiceConfig>().Instance(new GraphCallingPlatformServiceConfig(
                         "127.0.0.1", port, IPAddress.Loopback, port, Thumbprint.Value, new Uri("https://127.0.0.1/v1.0/"), "https://graph.microsoft.com", "Gateway",
-                        new MsaAppCredential(AppId, Secret("bot-secret")))),
+                        new MsaAppCredential(AppId, Quabelix.Util.SecureStringUtil.DangerousSecureStringFromString("bot-secret")))),
                     Component.For<TeamsMeetingCallLegConfig>().Instance(new TeamsMeetingCallLegConfig(ImmutableList<Guid>.Empty, ImmutableList<Guid>.Empty, ImmutableList<Guid>.Empty)),
                     Component.For<IMediaPlatform>().Instance(mediaPlatform),
                     Component.For<IExceptionDumper>().Instance(new FileSystemExceptionDumper(Path.GetTempPath(), NullLogger.Instance)),

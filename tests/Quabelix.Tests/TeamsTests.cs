@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security;
 using System.Threading.Tasks;
 using Microsoft.Graph;
 using Microsoft.Graph.Communications.Calls;
@@ -13,6 +12,7 @@ using Quabelix.Logging;
 using Quabelix.TeamsSDK;
 using Quabelix.TeamsSDK.Graph;
 using Quabelix.TeamsSDK.Graph.Call;
+using Quabelix.Util;
 using Xunit;
 using static Quabelix.TeamsSDK.Graph.Call.Resources.ParticipantExtensions;
 using Participant = Quabelix.TeamsSDK.Graph.Call.Resources.Participant;
@@ -35,10 +35,10 @@ namespace Quabelix.Tests
             {
                 StandIns.Start();
                 var authenticationProviderFactory = new DefaultAuthenticationProviderFactory(NullLoggerFactory.Instance);
-                IRequestAuthenticationProvider bot = authenticationProviderFactory.Create(new AppAuthenticationConfig(AppId, Secret("bot-secret"), "https://graph.microsoft.com"));
+                IRequestAuthenticationProvider bot = authenticationProviderFactory.Create(new AppAuthenticationConfig(AppId, SecureStringUtil.DangerousSecureStringFromString("bot-secret"), "https://graph.microsoft.com"));
 
                 // The calling platform signs its notifications with tokens for the bot's app id.
-                IRequestAuthenticationProvider platform = authenticationProviderFactory.Create(new AppAuthenticationConfig(Guid.NewGuid(), Secret("platform-secret"), AppId.ToString()));
+                IRequestAuthenticationProvider platform = authenticationProviderFactory.Create(new AppAuthenticationConfig(Guid.NewGuid(), SecureStringUtil.DangerousSecureStringFromString("platform-secret"), AppId.ToString()));
                 IInternalGraphCallClient callClient = new DefaultGraphCallClientFactory(NullLoggerFactory.Instance)
                     .Create(new GraphCallClientConfig(AppId, "Gateway", new Uri("https://127.0.0.1/api/calling"), ServiceUrl), bot);
                 return (bot, platform, callClient);
@@ -146,18 +146,6 @@ namespace Quabelix.Tests
                 true,
                 new Identity { Id = Guid.NewGuid().ToString(), DisplayName = "Room 1" });
             return watcher;
-        }
-
-        private static SecureString Secret(string text)
-        {
-            var secret = new SecureString();
-            foreach (char c in text)
-            {
-                secret.AppendChar(c);
-            }
-
-            secret.MakeReadOnly();
-            return secret;
         }
 
         /// <summary>A call handler as the gateway's: it notes the call's state changes and roster.</summary>
