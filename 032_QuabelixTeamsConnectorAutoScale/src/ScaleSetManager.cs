@@ -86,15 +86,15 @@ namespace Quabelix.TeamsConnectorAutoScale
             return vm.ComputerName;
         }
 
-        // Deallocates the given nodes that run and have no calls. Each is drained first (takes no new
-        // calls) and asked for its calls; one with calls goes back to active. Never leaves fewer running
-        // VMs than the minimum (the metrics may still count a node deallocated a moment ago).
+        // Deallocates the given nodes that run and have no calls, in the order given. Each is drained first
+        // (takes no new calls) and asked for its calls; one with calls goes back to active. Never leaves fewer
+        // running VMs than the minimum (the metrics may still count a node deallocated a moment ago).
         public async Task<List<string>> DeallocateInstancesAsync(List<IVirtualMachineScaleSetVM> vms, List<string> instances, ConnectorAPIClient connectorAPIClient)
         {
             var deallocated = new List<string>();
             int running = vms.Count(v => v.PowerState == PowerState.Running);
 
-            foreach (var vm in vms.Where(v => instances.Contains(v.ComputerName) && v.PowerState == PowerState.Running))
+            foreach (var vm in vms.Where(v => instances.Contains(v.ComputerName) && v.PowerState == PowerState.Running).OrderBy(v => instances.IndexOf(v.ComputerName)))
             {
                 if (running <= config.MinNumNodes)
                 {

@@ -39,7 +39,7 @@ namespace Quabelix.Tests
         [Theory]
         [InlineData("r:90 r:95 r:85", "r r r")]           // busy, but no VM left to start
         [InlineData("r:5 r:50:0 d", "r r:Active d")]       // the idle node does not answer: it stays
-        [InlineData("r:5:0 r:3:0 d:15", "d:Terminating r:Active d")] // metrics still count a deallocated node: the minimum holds
+        [InlineData("r:5:0 r:3:0 d:15", "r:Active d:Terminating d")] // metrics still count a deallocated node: the idlest goes, the minimum holds
         public void TickKeepsVmsItCannotChangeSafely(string vms, string expected)
         {
             AssertTick(vms, expected);
