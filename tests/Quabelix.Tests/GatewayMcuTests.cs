@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -338,7 +337,7 @@ namespace Quabelix.Tests
                 container.AddFacility<AspNetCoreFacility>();
                 container.Register(
                     Component.For<McuConfig>().Instance(new McuConfig(ImmutableList.Create("127.0.0.1"), false, false, false,
-                        IPAddress.Loopback, IPAddress.Loopback, Port, ServerCertificateThumbprint())),
+                        IPAddress.Loopback, IPAddress.Loopback, Port, StandIns.ServerCertificateThumbprint)),
                     Component.For<PmxMediaServiceConfig>().Instance(new PmxMediaServiceConfig(Path.GetTempPath(), "", IPAddress.Loopback, IPAddress.Loopback)),
                     Component.For<EventsFactoryConfig>().Instance(new EventsFactoryConfig(new SecureString(), "gw-1", "gw.test", 10, IPAddress.Loopback)),
                     Component.For<AvatarPolicyServiceConfig>().Instance(new AvatarPolicyServiceConfig(
@@ -394,27 +393,6 @@ namespace Quabelix.Tests
                 container.Dispose();
                 Mcu.Dispose();
                 Directory.Delete(certDir, true);
-            }
-
-            /// <summary>Puts the stand-in server certificate into the LocalMachine store (idempotent).</summary>
-            private static string ServerCertificateThumbprint()
-            {
-                string dir = AppDomain.CurrentDomain.BaseDirectory;
-                while (!File.Exists(Path.Combine(dir, "stubs", "certificate", "make-certificate.sh")))
-                {
-                    dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar))!;
-                }
-
-                using (var script = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir, "stubs", "certificate", "make-certificate.sh"))
-                {
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                }))
-                {
-                    string thumbprint = script!.StandardOutput.ReadToEnd().Trim();
-                    script.WaitForExit();
-                    return thumbprint;
-                }
             }
 
             private static SecureString Secret()

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Castle.Facilities.TypedFactory;
 using Castle.MicroKernel.Registration;
@@ -144,8 +142,9 @@ namespace Quabelix.Tests
         [InlineData(false, HttpStatusCode.Unauthorized)]
         public async Task CallbackEndpointAcceptsOnlyNotificationsSignedBySignIn(bool signed, HttpStatusCode expected)
         {
+            // The client takes the endpoint's certificate (the gateway's, from the LocalMachine store) by its thumbprint.
             using (var gateway = new Gateway())
-            using (var client = new HttpClient())
+            using (var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (message, cert, chain, errors) => cert.Thumbprint == StandIns.ServerCertificateThumbprint }))
             {
                 var notification = new HttpRequestMessage(HttpMethod.Post, gateway.CallbackUrl) { Content = new StringContent("{\"value\":[]}") };
                 if (signed)
@@ -164,13 +163,11 @@ namespace Quabelix.Tests
 
         /// <summary>
         /// The Teams side of the gateway in a container, registered as the gateway registers it, with
-        /// the Teams media platform (stand-in) and the sign-in stand-in's server certificate; started
+        /// the Teams media platform (stand-in) and the gateway's server certificate (stubs/certificate); started
         /// on a free port and stopped again on dispose. Directory changes are undone on dispose.
         /// </summary>
         private sealed class Gateway : IDisposable
         {
-            private static readonly Lazy<string> Thumbprint = new Lazy<string>(TrustServerCertificate);
-
             private readonly WindsorContainer container = new WindsorContainer();
             private readonly MediaPlatform mediaPlatform;
             private readonly JObject directory = (JObject)StandIns.TeamsDirectory.DeepClone();
@@ -190,7 +187,7 @@ namespace Quabelix.Tests
                     Component.For<ILoggerFactory>().Instance(NullLoggerFactory.Instance),
                     Component.For<IGatewayCallControl>().Instance(new CallControl()),
                     Component.For<GraphCallingPlatformServiceConfig>().Instance(new GraphCallingPlatformServiceConfig(
-                        "127.0.0.1", port, IPAddress.Loopback, port, Thumbprint.Value, new Uri("https://127.0.0.1/v1.0/"), "https://graph.microsoft.com", "Gateway",
+                        "127.0.0.1", port, IPAddress.Loopback, port, StandIns.ServerCertificateThumbprint, new Uri("https://127.0.0.1/v1.0/"), "https://graph.microsoft.com", "Gateway",
                         new MsaAppCredential(AppId, Quabelix.Util.SecureStringUtil.DangerousSecureStringFromString("bot-secret")))),
                     Component.For<TeamsMeetingCallLegConfig>().Instance(new TeamsMeetingCallLegConfig(ImmutableList<Guid>.Empty, ImmutableList<Guid>.Empty, ImmutableList<Guid>.Empty)),
                     Component.For<IMediaPlatform>().Instance(mediaPlatform),
@@ -256,30 +253,6 @@ namespace Quabelix.Tests
                 int port = ((IPEndPoint)listener.LocalEndpoint).Port;
                 listener.Stop();
                 return port;
-            }
-
-            // The callback endpoint serves the sign-in stand-in's certificate (which Mono trusts), found
-            // by its thumbprint in the machine's store, where certmgr puts it with its key.
-            private static string TrustServerCertificate()
-            {
-                string pfx = Path.Combine(SignInStandIn.LoopbackCertificate.DefaultFolder, "server.pfx");
-                string thumbprint = new X509Certificate2(pfx, "loopback").Thumbprint;
-                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
-                {
-                    store.Open(OpenFlags.ReadOnly);
-                    if (store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false).OfType<X509Certificate2>().Any(c => c.HasPrivateKey))
-                    {
-                        return thumbprint;
-                    }
-                }
-
-                using (var certmgr = Process.Start(new ProcessStartInfo("certmgr", "-add -c -m -p loopback My \"" + pfx + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
-                {
-                    certmgr.StandardOutput.ReadToEnd();
-                    certmgr.WaitForExit();
-                }
-
-                return thumbprint;
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using Newtonsoft.Json.Linq;
 
@@ -7,7 +8,8 @@ namespace Quabelix.Tests
 {
     /// <summary>
     /// The stand-ins the tests run against, set up once per test run where the test settings
-    /// (App.config) expect them: the sign-in stand-in, and the Teams stand-in's directory file.
+    /// (App.config) expect them: the sign-in stand-in, the Teams stand-in's directory file, and the
+    /// gateway's server certificate (stubs/certificate) in the LocalMachine store.
     /// </summary>
     internal static class StandIns
     {
@@ -36,6 +38,29 @@ namespace Quabelix.Tests
             WriteTeamsDirectory(TeamsDirectory);
             return service;
         });
+
+        /// <summary>Puts the stand-in server certificate into the LocalMachine store (idempotent), once a run; its thumbprint.</summary>
+        private static readonly Lazy<string> ServerCertificate = new Lazy<string>(() =>
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs", "certificate", "make-certificate.sh")))
+            {
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar))!;
+            }
+
+            using (var script = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir, "stubs", "certificate", "make-certificate.sh"))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            }))
+            {
+                string thumbprint = script!.StandardOutput.ReadToEnd().Trim();
+                script.WaitForExit();
+                return thumbprint;
+            }
+        });
+
+        public static string ServerCertificateThumbprint => ServerCertificate.Value;
 
         public static void Start() => _ = SignIn.Value;
 
