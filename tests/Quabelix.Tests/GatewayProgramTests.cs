@@ -273,10 +273,7 @@ namespace Quabelix.Tests
 
             public GatewayProgram()
             {
-                using (Process certificate = Process.Start(new ProcessStartInfo("bash", Path.Combine(Root, "stubs", "certificate", "make-certificate.sh")) { UseShellExecute = false })!)
-                {
-                    certificate.WaitForExit();
-                }
+                _ = StandIns.ServerCertificateThumbprint; // the server certificate its App.config names, in the LocalMachine store
 
                 script = new Process
                 {
