@@ -36,6 +36,11 @@ namespace Quabelix.CastleWindsor.WebApi
 
     public object GetService(Type serviceType)
     {
+      if (!this.Kernel.HasComponent(serviceType))
+      {
+        return null;
+      }
+
       var instance = this.Kernel.Resolve(serviceType);
       // Every resolved instance is tracked so it can be released to the kernel when the scope
       // ends.
