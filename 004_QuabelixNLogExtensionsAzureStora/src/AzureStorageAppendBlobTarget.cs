@@ -103,9 +103,9 @@ namespace Quabelix.NLog.Extensions.AzureStorage
             }
         }
 
-        private static void AppendTextToBlobSync(AppendBlobClient appendBlobClient, string logData)
+        private void AppendTextToBlobSync(AppendBlobClient appendBlobClient, string logData)
         {
-            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(logData)))
+            using (var stream = new MemoryStream(this.Encoding.GetBytes(logData)))
             {
                 appendBlobClient.AppendBlock(stream);
             }
