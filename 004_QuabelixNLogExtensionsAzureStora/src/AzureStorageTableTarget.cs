@@ -154,6 +154,7 @@ namespace Quabelix.NLog.Extensions.AzureStorage
                     if (usedKeys.Contains(name) || IsReservedPropertyName(name))
                         name = string.Format(CultureInfo.InvariantCulture, "_{0}", name);
                     data[name] = value;
+                    usedKeys.Add(name);
                 }
             }
 

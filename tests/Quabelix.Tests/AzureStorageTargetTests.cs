@@ -66,6 +66,7 @@ namespace Quabelix.Tests
                 var logEvent = new LogEventInfo(LogLevel.Info, "calls", null, "call {0}", new object[] { i });
                 logEvent.Properties["n"] = i.ToString("D3");
                 logEvent.Properties["CallId"] = "c" + i;
+                logEvent.Properties["Node"] = "event-node";
                 logger.Log(logEvent);
             }
 
@@ -80,6 +81,7 @@ namespace Quabelix.Tests
             Assert.Equal("Info", row.Properties["Level"].StringValue);
             Assert.Equal("Info", row.Properties["_Level"].StringValue);
             Assert.Equal("node-1", row.Properties["Node"].StringValue);
+            Assert.Equal("event-node", row.Properties["_Node"].StringValue);
             Assert.Equal("c42", row.Properties["CallId"].StringValue);
             factory.Shutdown();
         }
