@@ -34,7 +34,7 @@ namespace Quabelix.Web.AspNetCore.Util.Middleware
             this.Logger.Debug(loggingOperation =>
             {
                 request.EnableBuffering();
-                var requestBody = new StreamReader(request.Body).ReadToEnd();
+                var requestBody = new StreamReader(request.Body).ReadToEndAsync().GetAwaiter().GetResult();
                 request.Body.Position = 0;
                 var detail = this.redactor.Redact(HttpLoggingUtil.GetDetail(GetHeaders(request.Headers), requestBody));
                 return loggingOperation.Message("HTTP Request").Add("MsgId", context.TraceIdentifier).Add("Direction", "Incoming").Add("Method", request.Method).Add("RequestURI", url).Add("Detail", detail);
