@@ -83,7 +83,7 @@ namespace Quabelix.CrashReport
 					if ((int)response.StatusCode >= 400)
 					{
 						var secondsToWait = 10;
-						if (response.Headers.TryGetValues("RetryAfter", out var values))
+						if (response.Headers.TryGetValues("Retry-After", out var values))
 						{
 							int.TryParse(values.First(), out secondsToWait);
 							if (secondsToWait == 0)

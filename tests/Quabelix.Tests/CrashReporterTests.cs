@@ -182,7 +182,7 @@ namespace Quabelix.Tests
 
         [Theory]
         [InlineData("503:3,200", true, "3")]
-        [InlineData("500,500,500,500,500", false, "10,10,10,10,10")] // no RetryAfter header: 10 s, and a wait after the last try too
+        [InlineData("500,500,500,500,500", false, "10,10,10,10,10")] // no Retry-After header: 10 s, and a wait after the last try too
         [InlineData("304", false, "")] // other failures below 400 are not retried
         public async Task IncidentUploadRetriesFailuresFromTheServer(string responses, bool uploaded, string waits)
         {
@@ -287,7 +287,7 @@ namespace Quabelix.Tests
             public override Task<bool> UploadAsync(string path) => Task.FromResult(result);
         }
 
-        // Answers with the given statuses in turn; "503:3" adds the header RetryAfter: 3.
+        // Answers with the given statuses in turn; "503:3" adds the header Retry-After: 3.
         private class ScriptedHandler : HttpMessageHandler
         {
             private readonly string[] responses;
@@ -305,7 +305,7 @@ namespace Quabelix.Tests
                 var message = new HttpResponseMessage((HttpStatusCode)int.Parse(response[0]));
                 if (response.Length > 1)
                 {
-                    message.Headers.Add("RetryAfter", response[1]);
+                    message.Headers.Add("Retry-After", response[1]);
                 }
 
                 return Task.FromResult(message);
