@@ -47,7 +47,7 @@ namespace Quabelix.CrashReport
 				BlobContainerClient container = blobServiceClient.GetBlobContainerClient(containerName);
 				await container.CreateIfNotExistsAsync().ConfigureAwait(false);
 
-				BlockBlobClient cloudBlockBlob = container.GetBlockBlobClient(Path.Combine(blobPrefix, $"{Path.GetFileNameWithoutExtension(path)}-{DateTime.UtcNow:yyyyMMddhhmmss}{Path.GetExtension(path)}"));
+				BlockBlobClient cloudBlockBlob = container.GetBlockBlobClient(Path.Combine(blobPrefix, $"{Path.GetFileNameWithoutExtension(path)}-{DateTime.UtcNow:yyyyMMddHHmmss}{Path.GetExtension(path)}"));
 
 				Response<bool> exists = await cloudBlockBlob.ExistsAsync().ConfigureAwait(false);
 
