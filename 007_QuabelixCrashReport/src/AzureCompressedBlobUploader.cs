@@ -48,7 +48,7 @@ namespace Quabelix.CrashReport
 				BlobContainerClient container = blobServiceClient.GetBlobContainerClient(containerName);
 				await container.CreateIfNotExistsAsync().ConfigureAwait(false);
 
-				var blobFileName = $"{Path.GetFileNameWithoutExtension(path)}-{DateTime.UtcNow:yyyyMMddhhmmss}{Path.GetExtension(path)}{ZipExtension}";
+				var blobFileName = $"{Path.GetFileNameWithoutExtension(path)}-{DateTime.UtcNow:yyyyMMddHHmmss}{Path.GetExtension(path)}{ZipExtension}";
 				AppendBlobClient compressedBlob = container.GetAppendBlobClient(Path.Combine(blobPrefix, blobFileName));
 
 				Response<bool> exists = await compressedBlob.ExistsAsync().ConfigureAwait(false);
