@@ -94,7 +94,7 @@ namespace Quabelix.CrashReporter
 
             // Only the value true, in any letter case, adds the incident uploader, and any other
             // value leaves it out.
-            if (incidentReportingConfig["incidentReportingEnabled"].Equals("true", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(incidentReportingConfig["incidentReportingEnabled"], "true", StringComparison.OrdinalIgnoreCase))
             {
                 logger.Trace("Setting up AcrUploader");
                 crashReporter.Add(new ACRUploader(logger, httpClient, asyncDelayer, fileSystem.FileStream, fileSystem.File, monitoredFileTypes, new Uri(incidentReportingConfig["incidentReportingUrl"]), incidentReportingConfig["installDir"], incidentReportingConfig["versionPath"], incidentReportingConfig["botConfigPath"]));
