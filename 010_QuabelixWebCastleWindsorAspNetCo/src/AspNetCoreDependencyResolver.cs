@@ -57,7 +57,7 @@ namespace Quabelix.Web.CastleWindsor.AspNetCore
         private static bool IsServiceInServiceCollection(IServiceCollection serviceCollection, Type serviceType) =>
             serviceCollection.Any(desc => desc.ServiceType == serviceType) ||
             serviceType.IsGenericType && serviceCollection
-                .Select(desc => desc.ServiceType).Where(t => t.IsGenericType)
+                .Select(desc => desc.ServiceType).Where(t => t.IsGenericTypeDefinition)
                 .Any(t => t.GetGenericTypeDefinition() == serviceType.GetGenericTypeDefinition());
     }
 }
