@@ -26,12 +26,13 @@ namespace Quabelix.Web.CastleWindsor.AspNetCore
         private readonly IKernel kernel;
         private readonly IDisposable serviceScope;
         private readonly IDisposable kernelScope;
+        private readonly IServiceProvider rootServiceProvider;
 
         private AspNetCoreRequestScope(IKernel kernel, IServiceCollection serviceCollection, IServiceProvider serviceProvider)
         {
             this.kernel = kernel;
             ServiceCollection = serviceCollection;
-            ServiceProvider = serviceProvider;
+            this.rootServiceProvider = serviceProvider;
             this.scopeGuid = Guid.NewGuid();
 
             // Registered before creating the inner scopes so Dispose can undo a partial
@@ -45,7 +46,9 @@ namespace Quabelix.Web.CastleWindsor.AspNetCore
             // rethrowing.
             try
             {
-                this.serviceScope  = serviceProvider.CreateScope();
+                var providerScope = serviceProvider.CreateScope();
+                this.serviceScope  = providerScope;
+                ServiceProvider = providerScope.ServiceProvider;
                 this.kernelScope = kernel.RequireScope();
             }
             catch (Exception)
@@ -81,7 +84,7 @@ namespace Quabelix.Web.CastleWindsor.AspNetCore
             // A nested call must pass the same objects as the outer scope.
             Debug.Assert(ReferenceEquals(kernel, scope.kernel), "ReferenceEquals(kernel, scope.kernel)");
             Debug.Assert(ReferenceEquals(serviceCollection, scope.ServiceCollection), "ReferenceEquals(serviceCollection, scope.ServiceCollection)");
-            Debug.Assert(ReferenceEquals(serviceProvider, scope.ServiceProvider), "ReferenceEquals(serviceProvider, scope.ServiceProvider)");
+            Debug.Assert(ReferenceEquals(serviceProvider, scope.rootServiceProvider), "ReferenceEquals(serviceProvider, scope.rootServiceProvider)");
             // Returning null lets the caller's using block skip disposal, so only the outer call
             // ends the scope.
             return null;
