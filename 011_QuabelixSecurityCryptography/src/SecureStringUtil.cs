@@ -407,7 +407,7 @@ namespace Quabelix.Security.Cryptography
             int charCount = Encoding.Unicode.GetCharCount(data);
             for (int i = 0; i < charCount; i++)
             {
-                var chars = Encoding.Unicode.GetChars(data, i * 2, 2);
+                var chars = new[] { (char)(data[i * 2] | (data[i * 2 + 1] << 8)) };
 
                 // Clear out the bytes we copied to the SecureString
                 data[i * 2] = 0;
@@ -454,7 +454,9 @@ namespace Quabelix.Security.Cryptography
                         using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                         {
                             byte[] buffer = new byte[encryptedData.Length];
-                            int bytesRead = cryptoStream.Read(buffer, 0, buffer.Length);
+                            int bytesRead = 0, n;
+                            while ((n = cryptoStream.Read(buffer, bytesRead, buffer.Length - bytesRead)) > 0)
+                                bytesRead += n;
                             var result = new byte[bytesRead];
                             Array.Copy(buffer, result, bytesRead);
                             Array.Clear(buffer, 0, buffer.Length);
