@@ -110,7 +110,7 @@ namespace Quabelix.Avatar
             return SplitAndTake(value, ' ')
                    ?? SplitAndTake(value, '.')
                    ?? SplitAndTake(value, '-')
-                   ?? ExtractFirstLetters(fullname);
+                   ?? ExtractFirstLetters(value.Length > 0 ? value : fullname);
         }
     }
 }
