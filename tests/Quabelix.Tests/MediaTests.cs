@@ -59,6 +59,10 @@ namespace Quabelix.Tests
                 var vsr = await mcu.VideoRtcp.ReceiveVsr();
                 Assert.Equal(new[] { (320, 180, 1875u), (640, 360, 30000u), (960, 540, 30000u), (1280, 720, 30000u) }, vsr.Entries);
 
+                // Teams' screen-share socket sends too, so the MCU is asked for the presentation.
+                var presentationVsr = await mcu.PresentationRtcp.ReceiveVsr();
+                Assert.Equal(new[] { (1920, 1080, 30000u), (1920, 1080, 7500u), (1920, 1080, 3750u), (1920, 1080, 1875u) }, presentationVsr.Entries);
+
                 // MCU video -> Teams video socket as a 320x180 frame; the MCU's VSR for tag 7 subscribes
                 // a Teams receive socket to participant 7's video, whose echo comes back as RTP.
                 var mcuVsr = VsrPacket(McuVideoSsrc, 7, (320, 180, 15000u));

@@ -140,7 +140,7 @@ namespace Quabelix.Gateway.Media.Teams
             // send-stream limit.
             return new VideoSocketSettings
             {
-                StreamDirections          = StreamDirection.Recvonly,
+                StreamDirections          = StreamDirection.Sendrecv,
                 ReceiveColorFormat        = VideoColorFormat.H264,
                 MediaType                 = MediaType.Vbss,
                 SupportedSendVideoFormats = configuration.SupportedSendVbssFormats,
