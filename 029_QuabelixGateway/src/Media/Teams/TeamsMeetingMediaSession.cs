@@ -99,6 +99,7 @@ namespace Quabelix.Gateway.Media.Teams
 			{
 				appMediaEndpointReady = true;
 				SendVideoVsr(); // Initial VSR even if VSD hasn't happen or formats are equal to last VSD formats.
+				SendVbssVsr();
 			}
 		}
 
