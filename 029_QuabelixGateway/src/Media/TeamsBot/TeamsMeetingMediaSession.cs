@@ -725,8 +725,11 @@ namespace Quabelix.Gateway.Media.TeamsBot
             this.videoFormatsSuggestedByUs = newVideoFormats;
 
             // New Vsr message after update
-            var vsrEntries = MakeVsrEntries(this.videoFormatsPreferredByTeams, this.availableVideoBitrate);
-            this.appMediaEndpoint.SendVideoVsr(vsrEntries);
+            if (this.videoFormatsPreferredByTeams != null)
+            {
+                var vsrEntries = MakeVsrEntries(this.videoFormatsPreferredByTeams, this.availableVideoBitrate);
+                this.appMediaEndpoint.SendVideoVsr(vsrEntries);
+            }
             
             // Its important to introduce new streams to Teams through existing socket, otherwise the pipeline will assign zero bandwidth to new media streams
             this.VideoSendSocket.UpdateVideoSendCapability(new VideoSendCapability
