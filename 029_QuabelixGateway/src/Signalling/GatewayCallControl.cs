@@ -113,6 +113,11 @@ namespace Quabelix.Gateway.Signalling
             call.PlaceCall(callerMediaProtocol, mediaOffer);
 
             await StartHeartbeatRoutineAsync(callInfo).ConfigureAwait(false);
+
+            if (!callCleanUpData.ContainsKey(gatewayCall))
+            {
+                CancelHeartbeatRoutine(gatewayCall);
+            }
         }
 
         public int GetNumberOfCalls()
@@ -132,11 +137,18 @@ namespace Quabelix.Gateway.Signalling
             bool removed = callCleanUpData.TryRemove(gatewayCall, out var gatewayCallFactory);
 
             gatewayCall.Disconnected -= OnCallDisconnected;
-            gatewayCallFactory.Release(gatewayCall);
+            gatewayCallFactory?.Release(gatewayCall);
 
             CancelHeartbeatRoutine(gatewayCall);
             
-            await eventsManager.SendStopCallEventAsync(gatewayCall.CorrelationContext.PrimaryCorrelationId.ToString()).ConfigureAwait(false);
+            try
+            {
+                await eventsManager.SendStopCallEventAsync(gatewayCall.CorrelationContext.PrimaryCorrelationId.ToString()).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn(ex);
+            }
         }
 
         private async Task StartHeartbeatRoutineAsync(CallInfo callInfo)
