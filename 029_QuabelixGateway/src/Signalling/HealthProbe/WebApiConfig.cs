@@ -27,9 +27,12 @@ namespace Quabelix.Gateway.Signalling.HealthProbe
             // health related routes.
             var controllerResolver = new FilteredHttpControllerTypeResolver(
                 httpConfig.Services.GetHttpControllerTypeResolver(),
-                t => typeof(ApiController).IsAssignableFrom(t));
-            // The filter keeps every ApiController type, so any controller assembly loaded in this
-            // process is routable.
+                t => typeof(ApiController).IsAssignableFrom(t)
+                    && t.Namespace != null
+                    && (t.Namespace == typeof(WebApiConfig).Namespace
+                        || t.Namespace.StartsWith(typeof(WebApiConfig).Namespace + ".", StringComparison.Ordinal)));
+            // The filter keeps only ApiController types in the health probe namespace, so other
+            // controller assemblies loaded in this process are not routable.
             httpConfig.Services.Replace(typeof(IHttpControllerTypeResolver), controllerResolver);
 
             httpConfig.MapHttpAttributeRoutes();
