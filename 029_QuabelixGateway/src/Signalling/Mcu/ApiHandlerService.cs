@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using System.Threading.Tasks;
@@ -122,7 +123,17 @@ namespace Quabelix.Gateway.Signalling.Mcu
                     {
                         // With no subscriber the event args are dropped, but the call stays in the
                         // map until it goes inactive.
-                        IncomingCall?.Invoke(sender: this, e: item);
+                        try
+                        {
+                            IncomingCall?.Invoke(sender: this, e: item);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Info()
+                                .Message("Incoming call handler failed")
+                                .Add("Error", ex.ToString())
+                                .Write();
+                        }
                     }
             );
         }
@@ -290,7 +301,7 @@ namespace Quabelix.Gateway.Signalling.Mcu
             // the same object.
             call.Inactive -= OnCallInactive;
 
-            if (!callMap.TryRemove(callId, out IInternalApiCall? _))
+            if (!((ICollection<KeyValuePair<string, IInternalApiCall>>)callMap).Remove(new KeyValuePair<string, IInternalApiCall>(callId, call)))
             {
                 Debug.WriteLine("Dbg:{0}(): Remove failed. callId:{1}", nameof(OnCallInactive), callId);
             }
