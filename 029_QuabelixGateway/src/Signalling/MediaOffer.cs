@@ -49,8 +49,8 @@ namespace Quabelix.Gateway.Signalling
                 return true;
             }
 
-            // Allow1080p is not compared, so two offers differing only in it are equal.
-            return MaxVideoSendStreams == other.MaxVideoSendStreams && MaxVideoRecvStreams == other.MaxVideoRecvStreams;
+            // All three bounds are compared, so offers differing only in Allow1080p are not equal.
+            return MaxVideoSendStreams == other.MaxVideoSendStreams && MaxVideoRecvStreams == other.MaxVideoRecvStreams && Allow1080p == other.Allow1080p;
         }
 
         public override bool Equals(object obj)
@@ -60,7 +60,7 @@ namespace Quabelix.Gateway.Signalling
 
         public override int GetHashCode()
         {
-            // Hashes the same two fields Equals compares, keeping hash and equality consistent.
+            // Hashes two of the fields Equals compares, keeping hash and equality consistent.
             return DefaultHashCodeBuilder.Hash(MaxVideoSendStreams, MaxVideoRecvStreams);
         }
     }
