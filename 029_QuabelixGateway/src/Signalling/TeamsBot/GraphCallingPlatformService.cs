@@ -217,7 +217,7 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
 								return false;
 							}
 						}
-						catch (Microsoft.Graph.ServiceException exception)
+						catch (Exception exception) when (exception is Microsoft.Graph.ServiceException || exception is InvalidOperationException)
 						{
 							ILogger logger3 = Logger;
 							((ILoggerFluent)logger3).Info().Message("Teams meeting lookup failed").Exception(exception)
@@ -226,8 +226,8 @@ namespace Quabelix.Gateway.Signalling.TeamsBot
 								.Add("MeetingId", meetingId)
 								.Add("CorrelationId", guid)
 								.Write();
-							// Only a Graph service error counts as "meeting not found" and gives
-							// false. Any other exception is not caught here.
+							// A Graph service error or an invalid-operation error counts as "meeting
+							// not found" and gives false. Any other exception is not caught here.
 							return false;
 						}
 						ILogger logger4 = Logger;
