@@ -28,8 +28,8 @@ namespace Quabelix.Gateway.Signalling.TeamsBot.Web
             await next.Invoke(context).ConfigureAwait(false);
 
             // The ID is read back after the pipeline, so a handler that replaced it is reflected
-            // in the response header.
-            var responseCid = SetCorrelationIdOnResponseHeaders(context.Response.Headers);
+            // in the response header; a response that has already started keeps its headers.
+            var responseCid = context.Response.HasStarted ? correlationId.GetCurrentId() : SetCorrelationIdOnResponseHeaders(context.Response.Headers);
 
             WarnIfDifferent(requestCid, responseCid);
         }
@@ -44,8 +44,7 @@ namespace Quabelix.Gateway.Signalling.TeamsBot.Web
             var value = correlationId.GetCurrentId();
             if (value != null)
             {
-                // This runs after next has finished, so it fails if the response has already
-                // started or the header is already present.
+                // This runs after next has finished, so it fails if the header is already present.
                 headers.Add(CidHeaderName, value);
             }
             return value;
