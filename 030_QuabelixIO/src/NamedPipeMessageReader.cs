@@ -237,6 +237,12 @@ namespace Quabelix.IO
                                     BufferSize
                                 ).ConfigureAwait(false);
 
+                                // Client closed its end, return so a new pipe can be created
+                                if (bytesRead == 0 && !pipeServerStream.IsConnected)
+                                {
+                                    return;
+                                }
+
                                 // Flush to stream
                                 if (bytesRead > 0)
                                 {
