@@ -16,7 +16,7 @@ namespace Quabelix.TeamsConnectorAutoScale
     {
         [FunctionName("QuabelixTeamsConnectorScalingFuncTimer")]
 
-        public static async void Run([TimerTrigger("0 */5 * * * *")]TimerInfo quabelixTeamsConnectorScalingFuncTimer, ILogger log,
+        public static async Task Run([TimerTrigger("0 */5 * * * *")]TimerInfo quabelixTeamsConnectorScalingFuncTimer, ILogger log,
             ExecutionContext context)
         {
             var azureEnvironment = AzureEnvironment.FromName(Environment.GetEnvironmentVariable("AzureEnvironment")) ?? AzureEnvironment.FromName("AzureGlobalCloud");
@@ -48,11 +48,17 @@ namespace Quabelix.TeamsConnectorAutoScale
             {
                 virtualMachineScaleSet = azure.VirtualMachineScaleSets.GetById(config.ScaleSetId);
             }
-            catch (Microsoft.Rest.ValidationException e)
+            catch (Exception e)
             {
                 log.LogError(e.ToString());
 
                 log.LogError("Can't connect to Azure management");
+                return;
+            }
+
+            if (virtualMachineScaleSet == null)
+            {
+                log.LogError("Can't find scale set " + config.ScaleSetId);
                 return;
             }
 
