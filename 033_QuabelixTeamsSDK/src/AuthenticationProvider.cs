@@ -142,11 +142,11 @@ namespace Quabelix.TeamsSDK
                 var tokenHandler = new JwtSecurityTokenHandler();
                 claimsPrincipal = tokenHandler.ValidateToken(token, validationParameters, out _);
             }
-            catch (SecurityTokenException e)
+            catch (Exception e) when (e is SecurityTokenException || e is ArgumentException)
             {
-                // Only SecurityTokenException becomes an invalid result; other validation
-                // exceptions, and failures while fetching the configuration, propagate to the
-                // caller.
+                // SecurityTokenException and ArgumentException become an invalid result; other
+                // validation exceptions, and failures while fetching the configuration, propagate
+                // to the caller.
                 this.Logger.Error()
                     .Message("Failed to verify token for inbound request")
                     .Exception(e)

@@ -107,10 +107,15 @@ namespace Quabelix.Tests
         [InlineData("signed", HttpStatusCode.Accepted)]
         [InlineData("signature removed", HttpStatusCode.Unauthorized)]
         [InlineData("none", HttpStatusCode.Unauthorized)]
+        [InlineData("malformed", HttpStatusCode.Unauthorized)]
         public async Task NotificationIsAcceptedOnlyWithTokenSignedBySignIn(string token, HttpStatusCode expected)
         {
             var notification = new HttpRequestMessage(HttpMethod.Post, "https://127.0.0.1/api/calling") { Content = new StringContent("{\"value\":[]}") };
-            if (token != "none")
+            if (token == "malformed")
+            {
+                notification.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "malformed");
+            }
+            else if (token != "none")
             {
                 await Setup.Value.Platform.AuthenticateOutboundRequestAsync(notification, Tenant);
             }
