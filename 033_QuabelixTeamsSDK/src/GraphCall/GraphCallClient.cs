@@ -135,7 +135,7 @@ namespace Quabelix.TeamsSDK.GraphCall
                 .GetAsync(cancellationToken)
                 .ConfigureAwait(false);
 
-            return meetingsCollectionResponse.First();
+            return meetingsCollectionResponse.FirstOrDefault();
         }
 
         public Task<ICall> JoinMeetingAsync(
