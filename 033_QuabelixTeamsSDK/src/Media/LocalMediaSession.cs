@@ -106,7 +106,15 @@ namespace Quabelix.TeamsSDK.Media
 
             // The Media Configuration produced from the Media Platform API is used to tell the Calls Platform to start
             // using Media. This configuration is given to the platform when the call is established.
-            this.mediaConfiguration = socketFactory.CreateMediaConfiguration(AudioSocket, VideoSockets, VbssSocket, DataSocket);
+            try
+            {
+                this.mediaConfiguration = socketFactory.CreateMediaConfiguration(AudioSocket, VideoSockets, VbssSocket, DataSocket);
+            }
+            catch
+            {
+                this.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
