@@ -44,6 +44,8 @@ namespace Quabelix.TeamsSDK.Media
             // before the first is disposed sees 2 and throws.
             if (Interlocked.Increment(ref referenceCount) != 1)
             {
+                Interlocked.Decrement(ref referenceCount);
+                GC.SuppressFinalize(this);
                 throw new InvalidOperationException("Media platform is already initialized!");
             }
 
@@ -67,7 +69,16 @@ namespace Quabelix.TeamsSDK.Media
 
             // Initialize Media platform. This should be done first since all other
             // Media objects are dependent on it.
-            skypeBotMediaPlatform.Initialize(platformSettings);
+            try
+            {
+                skypeBotMediaPlatform.Initialize(platformSettings);
+            }
+            catch
+            {
+                Interlocked.Decrement(ref referenceCount);
+                GC.SuppressFinalize(this);
+                throw;
+            }
 
             // Set only after Initialize returns, so Dispose calls Shutdown only for an engine that
             // was started.
