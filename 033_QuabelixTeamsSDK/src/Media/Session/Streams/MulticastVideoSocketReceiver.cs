@@ -110,6 +110,19 @@ namespace Quabelix.TeamsSDK.Media.Session.Streams
             {
                 videoRecvSocket.VideoReceiveStatusChanged -= OnVideoReceiveStatusChanged;
             }
+
+            lock (eventLock)
+            {
+                if (MulticastVideoStreamBufferReceivedEventSubscribers != null)
+                {
+                    foreach (var videoRecvSocket in videoRecvSockets)
+                    {
+                        videoRecvSocket.VideoMediaReceived -= OnVideoMediaReceived;
+                    }
+
+                    MulticastVideoStreamBufferReceivedEventSubscribers = null;
+                }
+            }
         }
 
         /// <inheritdoc/>
