@@ -84,6 +84,12 @@ namespace Quabelix.TeamsSDK.Media.Session.Streams
         public void Dispose()
         {
             videoRecvSocket.VideoReceiveStatusChanged -= OnVideoReceiveStatusChanged;
+
+            lock (eventLock)
+            {
+                videoRecvSocket.VideoMediaReceived -= OnVideoMediaReceived;
+                VideoBufferReceivedEventSubscribers = null;
+            }
         }
 
         /// <inheritdoc/>
