@@ -349,7 +349,7 @@ namespace Quabelix.Threading.Tasks
 
             try
             {
-                return ((await Task.WhenAny(task, delayTask).ConfigureAwait(false)) == task) ? task : throw new OperationCanceledException(timeoutCts.Token);
+                return ((await Task.WhenAny(task, delayTask).ConfigureAwait(false)) == task) ? task : throw new OperationCanceledException(cancellationToken.IsCancellationRequested ? cancellationToken : timeoutCts.Token);
             }
             catch (OperationCanceledException tce)
             {
