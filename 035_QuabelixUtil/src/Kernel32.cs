@@ -95,7 +95,7 @@ namespace Quabelix.Util
 
         public static int GetLastError()
         {
-            return NativeMethods.GetLastError();
+            return Marshal.GetLastWin32Error();
         }
 
         public static void RaiseException(uint dwExceptionCode, uint dwExceptionFlags, uint nNumberOfArguments, IntPtr lpArguments)
