@@ -46,6 +46,11 @@ namespace Quabelix.Util.Mem
             var bucketNumber = this.math.Log2(calculatedSize);
             var buckets = this.buckets[bucketNumber];
 
+            if (this.disposed)
+            {
+                throw new InvalidOperationException($"Current instance of {this.GetType()} was disposed.");
+            }
+
             if (buckets.TryDequeue(out NativeMemoryPoolObject poolObject))
             {
                 poolObject.Size = size;
