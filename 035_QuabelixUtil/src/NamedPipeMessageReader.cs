@@ -243,6 +243,12 @@ namespace Quabelix.Util
                             // Handlers run on the read loop, so the next message is not read until
                             // they return.
                             MessageReceived?.Invoke(this, new NamedPipeMessageReceivedEventArgs(memoryStream.ToArray()));
+
+                            // The client closed its end; return so the pipe is released and
+                            // another client can connect.
+                            if (bytesRead == 0) {
+                                return;
+                            }
                         }
                     }
                 }
