@@ -356,7 +356,7 @@ namespace Quabelix.Util
             // leaving the input cleared.
             for (var i = 0; i < charCount; ++i) {
                 // Get and secret the two bytes of the current unicode char
-                var pc = Encoding.Unicode.GetChars(data, i * 2, 2);
+                var pc = new[] { (char)(data[i * 2] | (data[i * 2 + 1] << 8)) };
                 data[i * 2] = 0;
                 data[i * 2 + 1] = 0;
 
@@ -410,7 +410,11 @@ namespace Quabelix.Util
                             // Plaintext can be no longer than the ciphertext under PKCS7, so this
                             // buffer is large enough; the intermediate copy is cleared.
                             var data = new byte[encryptedData.Length];
-                            var count = cs.Read(data, 0, data.Length);
+                            var count = 0;
+                            int read;
+                            while (count < data.Length && (read = cs.Read(data, count, data.Length - count)) > 0) {
+                                count += read;
+                            }
                             var plainTextData = new byte[count];
                             Array.Copy(data, plainTextData, count);
                             Array.Clear(data, 0, data.Length);
