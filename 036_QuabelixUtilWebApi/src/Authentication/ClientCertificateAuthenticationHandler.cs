@@ -34,12 +34,10 @@ namespace Quabelix.Util.WebApi.Authentication
 
         private bool ValidateCertificate()
         {
-            // The certificate is disposed after validation, so validators must not keep it; it may
+            // The certificate is owned by the host, so validators must not dispose it; it may
             // be null when no certificate was sent.
-            using (var owinClientCert = Context.Get<X509Certificate2>(owinClientCertKey))
-            {
-                return Options.Validator.Validate(owinClientCert);
-            }
+            var owinClientCert = Context.Get<X509Certificate2>(owinClientCertKey);
+            return Options.Validator.Validate(owinClientCert);
         }
     }
 }
