@@ -67,7 +67,7 @@ namespace Quabelix.Web.AspNetCore.CastleWindsor
                 Type openGenericServiceType = serviceType.GetGenericTypeDefinition();
                 return serviceCollection
                     .Select(desc => desc.ServiceType)
-                    .Where(t => t.IsGenericType)
+                    .Where(t => t.IsGenericTypeDefinition)
                     .Any(t => t.GetGenericTypeDefinition() == openGenericServiceType);
             }
 

@@ -16,7 +16,7 @@ namespace Quabelix.Web.AspNetCore.CastleWindsor
 
         private readonly Guid scopeGuid;
         private readonly IKernel kernel;
-        private readonly IDisposable serviceScope;
+        private readonly IServiceScope serviceScope;
         private readonly IDisposable kernelScope;
 
         private AspNetCoreRequestScope(
@@ -24,7 +24,6 @@ namespace Quabelix.Web.AspNetCore.CastleWindsor
         {
             this.kernel = kernel;
             ServiceCollection = serviceCollection;
-            ServiceProvider = serviceProvider;
 
             scopeGuid = Guid.NewGuid();
             Boolean addSucceeded = ScopeMap.TryAdd(scopeGuid, this);
@@ -33,6 +32,7 @@ namespace Quabelix.Web.AspNetCore.CastleWindsor
             try
             {
                 serviceScope = serviceProvider.CreateScope();
+                ServiceProvider = serviceScope.ServiceProvider;
                 kernelScope = kernel.RequireScope();
             }
             catch (Exception)
