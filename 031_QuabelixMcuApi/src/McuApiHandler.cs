@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Net.Http;
@@ -51,7 +52,17 @@ namespace Quabelix.McuApi
                     {
                         // With no subscriber the event args are dropped, but the call stays in the
                         // map until it goes inactive.
-                        IncomingCall?.Invoke(sender: this, e: item);
+                        try
+                        {
+                            IncomingCall?.Invoke(sender: this, e: item);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Info()
+                                .Message("Incoming call handler failed")
+                                .Add("Error", ex.ToString())
+                                .Write();
+                        }
                     }
             );
         }
@@ -182,7 +193,7 @@ namespace Quabelix.McuApi
             // the same object.
             call.Inactive -= OnCallInactive;
 
-            if (!callMap.TryRemove(callId, out IInternalMcuCall? _))
+            if (!((ICollection<KeyValuePair<string, IInternalMcuCall>>)callMap).Remove(new KeyValuePair<string, IInternalMcuCall>(callId, call)))
             {
                 Debug.WriteLine("Dbg:{0}(): Remove failed. callId:{1}", nameof(OnCallInactive), callId);
             }
