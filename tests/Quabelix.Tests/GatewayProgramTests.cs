@@ -299,7 +299,7 @@ namespace Quabelix.Tests
             public static string Root { get; } = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
 
             /// <summary>The exe's build folder, of the test's own configuration (bin/&lt;configuration&gt;/net48).</summary>
-            public static string Folder { get; } = Path.Combine(Root, "037_TeamsGatewayV3", "bin",
+            public static string Folder { get; } = Path.Combine(Root, "TeamsGatewayV3", "bin",
                 Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)))!, "net48");
 
             public static string Exe => Path.Combine(Folder, "TeamsGatewayV3.exe");
