@@ -141,11 +141,6 @@ namespace Quabelix.Util.Mem
 
         private INativeMemoryPoolObject AllocateMemoryPoolObject(int size, int bucketId, int allocatedMemory)
         {
-            if (this.disposed)
-            {
-                throw new InvalidOperationException($"Current instance of {this.GetType()} was disposed.");
-            }
-
             var memoryRegion = Marshal.AllocHGlobal(allocatedMemory);
 
             var memoryObject = new NativeMemoryPoolObject(this, memoryRegion, size, bucketId, allocatedMemory);
