@@ -113,9 +113,6 @@ namespace Quabelix.Util
             [DllImport("kernel32.dll")]
             public static extern int GetCurrentProcessId();
 
-            [DllImport("kernel32.dll", SetLastError = true)]
-            public static extern int GetLastError();
-
             [DllImport("kernel32.dll")]
             public static extern void RaiseException(uint dwExceptionCode, uint dwExceptionFlags, uint nNumberOfArguments, IntPtr lpArguments);
 
