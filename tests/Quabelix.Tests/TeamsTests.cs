@@ -134,7 +134,12 @@ namespace Quabelix.Tests
         [Fact]
         public async Task OnlineMeetingLookupForUnknownVtcIdIsNull()
         {
-            Assert.Null(await GraphClient.GetOnlineMeetingAsync(Guid.NewGuid(), Tenant, "4711"));
+            // Repeated lookups share one HTTP provider.
+            var httpProviderFactory = new CountingHttpProviderFactory();
+            var graphClient = new GraphClient(ServiceUrl, Setup.Value.Bot, new GraphServiceClientFactory(httpProviderFactory));
+            Assert.Null(await graphClient.GetOnlineMeetingAsync(Guid.NewGuid(), Tenant, "4711"));
+            Assert.Null(await graphClient.GetOnlineMeetingAsync(Guid.NewGuid(), Tenant, "4712"));
+            Assert.Equal(1, httpProviderFactory.Created);
         }
 
         private static async Task<CallWatcher> JoinAsync(string vtcId)
@@ -151,6 +156,17 @@ namespace Quabelix.Tests
                 true,
                 new Identity { Id = Guid.NewGuid().ToString(), DisplayName = "Room 1" });
             return watcher;
+        }
+
+        private sealed class CountingHttpProviderFactory : IHttpProviderFactory
+        {
+            public int Created { get; private set; }
+
+            public IHttpProvider CreateHttpProvider()
+            {
+                Created++;
+                return new HttpProvider();
+            }
         }
 
         /// <summary>A call handler as the gateway's: it notes the call's state changes and roster.</summary>

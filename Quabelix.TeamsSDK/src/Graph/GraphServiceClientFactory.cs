@@ -9,6 +9,8 @@ namespace Quabelix.TeamsSDK.Graph
 	{
 		private readonly IInternalGraphServiceClientFactory internalGraphServiceClientFactory;
 		private readonly IHttpProviderFactory httpProviderFactory;
+		// One provider, created on first use, serves every client: each holds an HTTP client, and the clients aren't disposed.
+		private readonly Lazy<IHttpProvider> defaultHttpProvider;
 
 		public GraphServiceClientFactory() : this(new DefaultHttpProviderFactory())
 		{
@@ -25,6 +27,7 @@ namespace Quabelix.TeamsSDK.Graph
 		{
 			this.internalGraphServiceClientFactory = internalGraphServiceClientFactory;
 			this.httpProviderFactory = httpProviderFactory ?? throw new ArgumentNullException(nameof(httpProviderFactory));
+			defaultHttpProvider = new Lazy<IHttpProvider>(this.httpProviderFactory.CreateHttpProvider);
 		}
 
 		public IGraphServiceClient CreateGraphServiceClient(
@@ -51,7 +54,7 @@ namespace Quabelix.TeamsSDK.Graph
 
 		private IHttpProvider GetWrappingHttpProvider(Guid msScenarioId, IHttpProvider httpProvider)
 		{
-			IHttpProvider wrappedHttpProvider = new HttpProviderWrapper(httpProvider ?? httpProviderFactory.CreateHttpProvider(),
+			IHttpProvider wrappedHttpProvider = new HttpProviderWrapper(httpProvider ?? defaultHttpProvider.Value,
 				request =>
 				{
 					request.Headers.Add("Scenario-Id", msScenarioId.ToString());

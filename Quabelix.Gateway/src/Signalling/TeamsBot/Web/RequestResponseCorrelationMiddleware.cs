@@ -14,9 +14,14 @@ namespace Quabelix.Gateway.Signalling.TeamsBot.Web
 		{
 			var scenarioId = GetScenarioIdFromRequestHeaders(context.Request.Headers);
 
-			await next.Invoke(context).ConfigureAwait(false);
+			// Set as the response starts: once next has written a body, the headers are sent and can't change.
+			context.Response.OnStarting(() =>
+			{
+				SetScenarioIdOnResponseHeaders(context.Response.Headers, scenarioId);
+				return Task.CompletedTask;
+			});
 
-			SetScenarioIdOnResponseHeaders(context.Response.Headers, scenarioId);
+			await next.Invoke(context).ConfigureAwait(false);
 		}
 
 		private static void SetScenarioIdOnResponseHeaders(IHeaderDictionary headers, string? scenarioId)
