@@ -64,9 +64,19 @@ namespace Quabelix.Tests
 
         public static void Start() => _ = SignIn.Value;
 
-        public static void WriteTeamsDirectory(JObject directory) =>
-            File.WriteAllText(
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["TeamsStandInDirectory"]),
-                directory.ToString());
+        /// <summary>Writes the directory file whole, by renaming a new file over it, so the Teams stand-in never reads it half written.</summary>
+        public static void WriteTeamsDirectory(JObject directory)
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["TeamsStandInDirectory"]);
+            File.WriteAllText(path + ".new", directory.ToString());
+            if (File.Exists(path))
+            {
+                File.Replace(path + ".new", path, null);
+            }
+            else
+            {
+                File.Move(path + ".new", path);
+            }
+        }
     }
 }
